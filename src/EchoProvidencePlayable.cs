@@ -1137,8 +1137,6 @@ namespace EchoProvidencePlayable
         }
     }
 
-    // Marks the Echo's own body prefab.
-    public class EchoProvPlayerMarker : MonoBehaviour { }
 
 
 }
