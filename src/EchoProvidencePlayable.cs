@@ -267,7 +267,7 @@ namespace EchoProvidencePlayable
             // Init.
             if (!orig) throw new Exception("ProvBody.prefab not found - is Hallowed Concepts installed?");
             // Dump reads the original prefab, before any of the changes below.
-            if (cDump.Value) Dump(orig);
+            if (cDump.Value) { Dump(orig); Diag.Run(orig); }
 
             bodyPrefab = orig.InstantiateClone("EchoProvidencePlayerBody");
             bodyPrefab.AddComponent<EchoProvPlayerMarker>();

@@ -5,8 +5,9 @@ namespace EchoProvidencePlayable
 {
     /// <summary>
     /// The tracking indicator in the body's palette: the blue or lunar copy replaces the green one
-    /// once the skin is known (Start).
+    /// once the skin is known (Start), before the tracker's own Start takes its prefab.
     /// </summary>
+    [DefaultExecutionOrder(-1)]
     public class EchoTrackerTint : MonoBehaviour
     {
         internal static GameObject blueIndicator, lunarIndicator;

@@ -74,6 +74,7 @@ namespace BepInEx
                 }
                 log.LogInfo($"Loading [{info.Name} {info.Version}]");
                 var host = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(host);
                 var plugin = (BaseUnityPlugin)host.AddComponent(type);
                 Loaded.Add(info.GUID);
                 Plugins[info.GUID] = plugin;

@@ -92,6 +92,8 @@ namespace RoR2
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
         CharacterBody body;
         void Awake() { body = GetComponent<CharacterBody>(); }
+        // Each frame ends with the buttons' states carried over, so a press is "just pressed" for one step.
+        void LateUpdate() { skill1.PushState(skill1.down); skill2.PushState(skill2.down); skill3.PushState(skill3.down); skill4.PushState(skill4.down); jump.PushState(jump.down); sprint.PushState(sprint.down); }
         public Vector3 aimOrigin => body ? body.aimOrigin : transform.position;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }

@@ -175,7 +175,7 @@ namespace RoR2
     }
 
     /// A run: the players' survivor with its chosen skin and skills, the difficulty, the clock, and its end.
-    public class Run : MonoBehaviour
+    public partial class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
         public static event Action<Run, RunReport> onClientGameOverGlobal;
@@ -216,10 +216,10 @@ namespace RoR2
             public GameObject sender;
             public override string ConstructChatString()
             {
-                var who = sender ? (sender.GetComponent<CharacterBody>() ? sender.GetComponent<CharacterBody>().GetDisplayName() : sender.name) : "";
                 var text = Language.GetString(baseToken);
-                return formatStringToken != null && Language.customTokens.ContainsKey(formatStringToken)
-                    ? string.Format(Language.GetString(formatStringToken), who, text) : who + ": " + text;
+                if (formatStringToken != null && Language.customTokens.ContainsKey(formatStringToken)) return string.Format(Language.GetString(formatStringToken), text);
+                var who = sender ? (sender.GetComponent<CharacterBody>() ? sender.GetComponent<CharacterBody>().GetDisplayName() : sender.name) : "";
+                return who + ": " + text;
             }
         }
         public static void SendBroadcastChat(ChatMessageBase m) { var s = m.ConstructChatString(); log.Add(s); onChatChanged?.Invoke(s); }

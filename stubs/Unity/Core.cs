@@ -44,7 +44,7 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object o) { if (o) o.DestroyNow(); }
         public static void DestroyImmediate(Object o, bool allowAssets) => DestroyImmediate(o);
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o) { var g = o as GameObject ?? (o as Component)?.gameObject; if (g) g.persistent = true; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null, false);
@@ -98,9 +98,13 @@ namespace UnityEngine
             foreach (var c in src.components)
             {
                 if (c is Transform || !c) continue;
-                var cc = (Component)c.MemberwiseCloneObject();
-                cc.gameObject = dst; cc.awoken = false; cc.started = false; cc.enabledCalled = false;
-                if (cc is MonoBehaviour mb) mb.ResetRuntime();
+                // As Unity does: a new instance (its initialisers run), then the stored fields copied over;
+                // readonly and [NonSerialized] fields keep the new instance's values.
+                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                for (var t = c.GetType(); t != typeof(Component); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!f.IsInitOnly && !f.IsNotSerialized) f.SetValue(cc, f.GetValue(c));
+                cc.gameObject = dst;
                 dst.components.Add(cc);
                 map[c] = cc;
             }
@@ -117,7 +121,7 @@ namespace UnityEngine
             for (var t = target.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly && !f.FieldType.IsValueType && !typeof(Object).IsAssignableFrom(f.FieldType) && !f.FieldType.IsArray) continue;
+                    if (f.IsInitOnly) continue;
                     var v = f.GetValue(target);
                     var nv = RemapValue(v, map, 0);
                     if (!ReferenceEquals(v, nv) || f.FieldType.IsValueType) f.SetValue(target, nv);
@@ -194,6 +198,8 @@ namespace UnityEngine
         internal bool activeSelfField = true;
         /// True for assets and registered prefabs: out of the scene, their behaviours never run.
         internal bool isPrefab;
+        /// Kept when the scene is cleared (DontDestroyOnLoad).
+        internal bool persistent;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
@@ -301,8 +307,9 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var ch in transform.children.ToArray()) ch.gameObject.DestroyNow();
-            foreach (var c in components.ToArray()) c.DestroyNow();
+            foreach (var c in components.ToArray()) if (!(c is Transform)) c.DestroyNow();
             destroyed = true;
+            transform.destroyed = true;
             transform.SetParent(null, false);
             sceneObjects.Remove(this);
         }
@@ -389,7 +396,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> routines = new List<Coroutine>();
-        internal void ResetRuntime() { typeof(MonoBehaviour).GetField(nameof(routines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, new List<Coroutine>()); }
         public Coroutine StartCoroutine(IEnumerator e)
         {
             var c = new Coroutine { owner = this };
@@ -501,9 +507,8 @@ namespace UnityEngine
         /// Clears the scene: every scene object is destroyed and the clock restarts.
         public static void Reset()
         {
-            foreach (var g in GameObject.sceneObjects.ToArray()) if (g && !g.transform.parent) g.DestroyNow();
-            GameObject.sceneObjects.Clear(); live.Clear(); destroyQueue.Clear();
-            Time.time = 0; Time.frameCount = 0;
+            foreach (var g in GameObject.sceneObjects.ToArray()) if (g && !g.transform.parent && !g.persistent) g.DestroyNow();
+            GameObject.sceneObjects.RemoveAll(g => !g); live.RemoveAll(b => !b); destroyQueue.Clear();
         }
     }
 

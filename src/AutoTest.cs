@@ -1,0 +1,116 @@
+using System.Collections;
+using System.IO;
+using RoR2;
+using UnityEngine;
+
+namespace EchoProvidencePlayable
+{
+    /// <summary>
+    /// Dev-only driver (Debug.AutoTest): starts a run with the Echo, demos per AutoTestMode
+    /// (kit | gallery | skin) with a screenshot after each step, then quits the game.
+    /// </summary>
+    public class AutoTest : MonoBehaviour
+    {
+        private string dir;
+        private int shot;
+
+        private IEnumerator Start()
+        {
+            dir = Path.Combine(BepInEx.Paths.BepInExRootPath, "screenshots");
+            string mode = EchoProvidencePlugin.cAutoTestMode.Value.Trim().ToLowerInvariant();
+            EchoProvidencePlugin.Log.LogInfo("[autotest] mode " + mode);
+            if (mode == "gallery") yield return Gallery();
+            else if (mode == "skin") yield return Skin();
+            else yield return Kit();
+            EchoProvidencePlugin.Log.LogInfo("[autotest] done, quitting");
+            Application.Quit();
+        }
+
+        private void Shot(string mode, string what)
+        {
+            string path = Path.Combine(dir, mode + "_" + (++shot) + "_" + what + ".png");
+            ScreenCapture.CaptureScreenshot(path);
+            EchoProvidencePlugin.Log.LogInfo("[autotest] " + path);
+        }
+
+        private static void Push(InputBankTest ib, int slot, bool down)
+        {
+            if (slot == 0) ib.skill1.PushState(down);
+            else if (slot == 1) ib.skill2.PushState(down);
+            else if (slot == 2) ib.skill3.PushState(down);
+            else ib.skill4.PushState(down);
+        }
+
+        private IEnumerator Kit()
+        {
+            var run = Run.Begin("EchoProvidence");
+            var body = run.player;
+            // the spawn intro holds the skills for 1.45 s
+            yield return new WaitForSeconds(2f);
+            var sl = body.skillLocator;
+            var slots = new[] { sl.primary, sl.secondary, sl.utility, sl.special };
+            for (int i = 0; i < slots.Length; i++)
+            {
+                foreach (var v in slots[i].skillFamily.variants)
+                {
+                    slots[i].SetBaseSkill(v.skillDef);
+                    string name = v.skillDef.skillName.Replace("EchoProv", "").ToLowerInvariant();
+                    // the meteor keeps charging on its own until it caps; the deluge charges while held
+                    EchoMeteorCharge.TestHold = v.skillDef == EchoProvidencePlugin.meteorDef;
+                    float hold = v.skillDef.activationState.stateType == typeof(EchoDelugeCharge) ? 1.5f : 0.1f;
+                    yield return Use(run, body, i, hold, EchoMeteorCharge.TestHold ? 4.5f : 1.2f);
+                    Shot("kit", name);
+                    EchoMeteorCharge.TestHold = false;
+                }
+                if (i != 0 || !Souls.buff) continue;
+                // full souls turn the next swing into the soul cleave, swung flat
+                body.SetBuffCount(Souls.buff.buffIndex, Souls.Max);
+                EchoSwingPlane.TestAngle = -90f;
+                yield return Use(run, body, 0, 0.1f, 1.2f);
+                Shot("kit", "soul");
+                EchoSwingPlane.TestAngle = float.NaN;
+            }
+        }
+
+        /// <summary>A fresh enemy 12 m ahead, aim at it, press the slot for hold seconds, wait.</summary>
+        private IEnumerator Use(Run run, CharacterBody body, int slot, float hold, float after)
+        {
+            var ib = body.inputBank;
+            var enemy = run.SpawnMonster("LemurianBody", body.transform.position + Vector3.forward * 12f);
+            ib.aimDirection = (enemy.corePosition - ib.aimOrigin).normalized;
+            // the tracker looks again ten times a second
+            yield return new WaitForSeconds(0.3f);
+            Push(ib, slot, true);
+            yield return null;
+            Push(ib, slot, true);
+            yield return new WaitForSeconds(hold);
+            Push(ib, slot, false);
+            yield return null;
+            Push(ib, slot, false);
+            yield return new WaitForSeconds(after);
+        }
+
+        private IEnumerator Gallery()
+        {
+            var sd = SurvivorCatalog.FindSurvivorDef("EchoProvidence");
+            Instantiate(sd.displayPrefab, Vector3.zero, Quaternion.identity);
+            // the portal rise lasts 1.75 s
+            yield return new WaitForSeconds(2.5f);
+            Shot("gallery", "display");
+        }
+
+        private IEnumerator Skin()
+        {
+            var body = Run.Begin("EchoProvidence").player;
+            yield return new WaitForSeconds(2f);
+            var msc = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+            for (int i = 0; i < msc.skins.Length; i++)
+            {
+                body.skinIndex = (uint)i;
+                msc.ApplySkin(i);
+                yield return new WaitForSeconds(0.5f);
+                Shot("skin", msc.skins[i].name.Replace("EchoSkin", "").ToLowerInvariant());
+            }
+        }
+    }
+}

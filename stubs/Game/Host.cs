@@ -1,0 +1,103 @@
+// Stand-in for the game's own start-up and run set-up (namespace RoR2): once the plug-ins are loaded the
+// catalogues are built and the local user's profile gets its achievements; a run spawns the chosen
+// survivor with the skin and skill variants its profile allows, and placeholder monsters.
+using System;
+using System.Linq;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2
+{
+    public static class GameHost
+    {
+        public static LocalUser user;
+        public static event Action<string> onMessage;
+        internal static void Say(string m) { onMessage?.Invoke(m); Debug.Log(m); }
+
+        /// The game finishes loading: catalogues from the registered content, the profile's achievements.
+        public static LocalUser Boot()
+        {
+            Catalogs.Init();
+            user = new LocalUser();
+            LocalUser.readOnlyLocalUsersList.Clear();
+            LocalUser.readOnlyLocalUsersList.Add(user);
+            AchievementManager.Install(user);
+            return user;
+        }
+    }
+
+    public partial class Run
+    {
+        public CharacterBody player { get; private set; }
+
+        /// Starts a run with the survivor (by SurvivorDef name), the skin and each slot's variant index.
+        /// A locked survivor, skin or variant falls back to the default, as character select allows.
+        public static Run Begin(string survivorName, int skin = 0, int[] variants = null, DifficultyIndex difficulty = DifficultyIndex.Hard)
+        {
+            if (instance) Destroy(instance.gameObject);
+            var run = new GameObject("Run").AddComponent<Run>();
+            run.selectedDifficulty = difficulty;
+            var profile = GameHost.user?.userProfile ?? new UserProfile();
+            var sd = SurvivorCatalog.FindSurvivorDef(survivorName);
+            if (!sd || !profile.HasUnlockable(sd.unlockableDef))
+            {
+                GameHost.Say($"survivor {survivorName} is {(sd ? "locked" : "missing")}");
+                return run;
+            }
+            var master = new GameObject(survivorName + "Master").AddComponent<CharacterMaster>();
+            master.bodyPrefab = sd.bodyPrefab; master.teamIndex = TeamIndex.Player;
+            var nu = master.gameObject.AddComponent<NetworkUser>();
+            nu.master = master; nu.localUser = GameHost.user;
+            if (GameHost.user != null) GameHost.user.currentNetworkUser = nu;
+            run.users.Add(nu);
+
+            var body = Spawn(sd.bodyPrefab, Vector3.zero, Quaternion.identity, master, b =>
+            {
+                b.isPlayerControlled = true;
+                var msc = ModelSkin(b);
+                if (msc && skin > 0 && skin < msc.skins.Length)
+                {
+                    if (profile.HasUnlockable(msc.skins[skin].unlockableDef)) b.skinIndex = (uint)skin;
+                    else GameHost.Say($"skin {msc.skins[skin].name} is locked");
+                }
+                var slots = b.GetComponent<SkillLocator>();
+                var gs = new[] { slots.primary, slots.secondary, slots.utility, slots.special };
+                for (int i = 0; i < gs.Length && variants != null && i < variants.Length; i++)
+                {
+                    if (!gs[i] || !gs[i].skillFamily || variants[i] <= 0 || variants[i] >= gs[i].skillFamily.variants.Length) continue;
+                    var v = gs[i].skillFamily.variants[variants[i]];
+                    if (profile.HasUnlockable(v.unlockableDef)) gs[i].SetBaseSkill(v.skillDef);
+                    else GameHost.Say($"skill {v.skillDef.skillName} is locked");
+                }
+            });
+            run.player = body;
+            AchievementManager.BodyChanged();
+            return run;
+        }
+
+        static ModelSkinController ModelSkin(CharacterBody b) => b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
+
+        /// Spawns a body from its prefab for a master; setup runs before the body's Start.
+        internal static CharacterBody Spawn(GameObject prefab, Vector3 pos, Quaternion rot, CharacterMaster master, Action<CharacterBody> setup)
+        {
+            var go = Instantiate(prefab, pos, rot);
+            var body = go.GetComponent<CharacterBody>();
+            body.master = master;
+            if (master) master.body = body;
+            var team = go.GetComponent<TeamComponent>() ?? go.AddComponent<TeamComponent>();
+            team.teamIndex = master ? master.teamIndex : TeamIndex.Monster;
+            setup?.Invoke(body);
+            return body;
+        }
+
+        /// Spawns a game body by its catalogue name on the monster team.
+        public CharacterBody SpawnMonster(string bodyName, Vector3 pos, bool boss = false)
+        {
+            var prefab = BodyCatalog.FindBodyPrefab(bodyName);
+            if (!prefab) throw new ArgumentException("No body " + bodyName);
+            var master = new GameObject(bodyName + "Master").AddComponent<CharacterMaster>();
+            master.bodyPrefab = prefab; master.teamIndex = TeamIndex.Monster; master.isBoss = boss;
+            return Spawn(prefab, pos, Quaternion.LookRotation(new Vector3(-pos.x, 0f, -pos.z).sqrMagnitude > 0.01f ? new Vector3(-pos.x, 0f, -pos.z) : Vector3.forward), master, b => b.isBoss = boss);
+        }
+    }
+}
