@@ -33,7 +33,7 @@ static class Program
         GameHost.onMessage += m => Console.WriteLine("[game] " + m);
         LocalUser.readOnlyLocalUsersList[0].userProfile.onUnlockableGranted += u => Console.WriteLine("[unlock] " + u.cachedName);
         GlobalEventManager.onServerDamageDealt += r => Console.WriteLine(
-            $"[hit] {Who(r.attackerBody)} -> {Who(r.victimBody)}: {r.damageDealt:0.0} ({r.damageInfo.damageType.damageSource}), hp {r.victim.health:0}/{r.victim.fullHealth:0}");
+            $"[hit] {Who(r.attackerBody)} -> {Who(r.victimBody)}: {r.damageDealt:0.0} ({r.damageInfo.damageType.damageSource}), hp {Math.Max(0f, r.victim.health):0}/{r.victim.fullHealth:0}");
         GlobalEventManager.onCharacterDeathGlobal += r => Console.WriteLine($"[kill] {Who(r.attackerBody)} killed {Who(r.victimBody)}");
         Chat.onChatChanged += s => Console.WriteLine("[chat] " + s);
         // With AutoTest on, the plug-in drives the game itself until it quits.
@@ -44,6 +44,15 @@ static class Program
             return Application.quitting ? 0 : 1;
         }
 
+        // A locked Echo is earned first: Providence and Mithrix defeated in one run.
+        if (!GameHost.user.userProfile.HasUnlockable(SurvivorCatalog.FindSurvivorDef("EchoProvidence").unlockableDef))
+        {
+            Console.WriteLine("[run] the Echo is locked: a run where Providence and Mithrix fall");
+            var first = Run.Begin(null);
+            EntityStates.Missions.ProvidenceBossEncounter.BossDeath.Defeated();
+            first.SpawnMonster("BrotherHurtBody", new Vector3(0, 0, 20)).healthComponent.Suicide();
+            Tick(0.5f);
+        }
         var run = Run.Begin("EchoProvidence", skin, variants);
         var echo = run.player;
         if (!echo) return 1;

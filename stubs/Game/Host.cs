@@ -39,6 +39,7 @@ namespace RoR2
             run.selectedDifficulty = difficulty;
             var profile = GameHost.user?.userProfile ?? new UserProfile();
             var sd = SurvivorCatalog.FindSurvivorDef(survivorName);
+            if (survivorName == null) return run;
             if (!sd || !profile.HasUnlockable(sd.unlockableDef))
             {
                 GameHost.Say($"survivor {survivorName} is {(sd ? "locked" : "missing")}");
