@@ -14,10 +14,12 @@ namespace EchoProvidencePlayable
         private string dir;
         private int shot;
 
-        private IEnumerator Start()
+        private void Start() { StartCoroutine(Drive()); }
+
+        private IEnumerator Drive()
         {
             dir = Path.Combine(BepInEx.Paths.BepInExRootPath, "screenshots");
-            string mode = EchoProvidencePlugin.cAutoTestMode.Value.Trim().ToLowerInvariant();
+            string mode = EchoProvidencePlugin.cAutoTestMode.Value;
             EchoProvidencePlugin.Log.LogInfo("[autotest] mode " + mode);
             if (mode == "gallery") yield return Gallery();
             else if (mode == "skin") yield return Skin();
@@ -45,6 +47,8 @@ namespace EchoProvidencePlayable
         {
             var run = Run.Begin("EchoProvidence");
             var body = run.player;
+            // a locked Echo can't be played: nothing to demo
+            if (!body) yield break;
             // the spawn intro holds the skills for 1.45 s
             yield return new WaitForSeconds(2f);
             var sl = body.skillLocator;
@@ -53,6 +57,7 @@ namespace EchoProvidencePlayable
             {
                 foreach (var v in slots[i].skillFamily.variants)
                 {
+                    if (!GameHost.user.userProfile.HasUnlockable(v.unlockableDef)) continue;
                     slots[i].SetBaseSkill(v.skillDef);
                     string name = v.skillDef.skillName.Replace("EchoProv", "").ToLowerInvariant();
                     // the meteor keeps charging on its own until it caps; the deluge charges while held
@@ -102,10 +107,12 @@ namespace EchoProvidencePlayable
         private IEnumerator Skin()
         {
             var body = Run.Begin("EchoProvidence").player;
+            if (!body) yield break;
             yield return new WaitForSeconds(2f);
             var msc = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
             for (int i = 0; i < msc.skins.Length; i++)
             {
+                if (!GameHost.user.userProfile.HasUnlockable(msc.skins[i].unlockableDef)) continue;
                 body.skinIndex = (uint)i;
                 msc.ApplySkin(i);
                 yield return new WaitForSeconds(0.5f);

@@ -333,6 +333,7 @@ namespace EchoProvidencePlayable
             Util.PlaySound("Play_Boss_Providence_MalachiteMine_WarningGrow", base.gameObject);
             // overlay flash = charge onset cue
             Fx.FlashOverlay(model, 0.35f);
+            if (NetworkServer.active) base.healthComponent.AddBarrier(base.healthComponent.fullHealth * EchoProvidencePlugin.cDelugeBarrier.Value);
             air.Begin(base.characterMotor);
             sphere = DelugeFx.MakeSphere(base.characterBody.corePosition);
             ground = PulseRing.Create(StormCenter(base.characterBody), RadiusFor(0f), RadiusFor(0f), 1f, false);

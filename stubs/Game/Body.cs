@@ -104,7 +104,7 @@ namespace RoR2
         public float lastHitTime { get; private set; } = -1f;
         void Awake() { body = GetComponent<CharacterBody>(); }
         public void AddBarrier(float v) { if (alive) barrier = Mathf.Min(barrier + v, body ? body.maxBarrier : v); }
-        public float Heal(float v, object procMask = null) { if (!alive) return 0; var was = health; health = Mathf.Min(fullHealth, health + v); return health - was; }
+        public float Heal(float v, object procMask = null) { if (!alive || v <= 0f || health >= fullHealth) return 0; var was = health; health = Mathf.Min(fullHealth, health + v); return health - was; }
 
         /// Armor scales damage by 100 / (100 + armor); barrier takes it first. Invincibility buffs
         /// reject the hit. A hit that empties health kills.

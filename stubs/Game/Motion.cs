@@ -79,6 +79,7 @@ namespace RoR2
         void Update() { if (moveVector.sqrMagnitude > 0.01f) forward = Vector3.RotateTowards(forward, moveVector, turnSpeed * Mathf.Deg2Rad * Time.deltaTime, 0f); }
     }
 
+    [DefaultExecutionOrder(10000)]
     public class InputBankTest : MonoBehaviour
     {
         public struct ButtonState
@@ -92,8 +93,9 @@ namespace RoR2
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
         CharacterBody body;
         void Awake() { body = GetComponent<CharacterBody>(); }
-        // Each frame ends with the buttons' states carried over, so a press is "just pressed" for one step.
-        void LateUpdate() { skill1.PushState(skill1.down); skill2.PushState(skill2.down); skill3.PushState(skill3.down); skill4.PushState(skill4.down); jump.PushState(jump.down); sprint.PushState(sprint.down); }
+        // Each step ends (after the state machines read it) with the buttons' states carried over, so a
+        // press is "just pressed" for one step.
+        void FixedUpdate() { skill1.PushState(skill1.down); skill2.PushState(skill2.down); skill3.PushState(skill3.down); skill4.PushState(skill4.down); jump.PushState(jump.down); sprint.PushState(sprint.down); }
         public Vector3 aimOrigin => body ? body.aimOrigin : transform.position;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }

@@ -362,7 +362,7 @@ namespace UnityEngine
         {
             var m = PlayerLoop.Find(GetType(), method);
             if (m == null) return;
-            try { m.Invoke(this, null); }
+            try { if (m.Invoke(this, null) is IEnumerator e && this is MonoBehaviour mb) mb.StartCoroutine(e); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
         internal override void DestroyNow()
