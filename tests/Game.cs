@@ -27,6 +27,8 @@ static class Game
         BepInEx.Logging.Logger.Console = TextWriter.Null;
         BepInEx.Logging.Logger.LogEvent += (s, e) => Log.Add(e);
         UnityEngine.Debug.sink = m => Log.Add(new LogEventArgs { Level = LogLevel.Warning, Data = m, Source = new ManualLogSource("Unity") });
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.dravara.EchoOfProvidencePlayable.cfg"), "[Debug]\nDumpBodyInfo = true\n");
         Assets.Register();
         plugin = Chainloader.Load(typeof(EchoProvidencePlugin).Assembly);
         GameHost.Boot();

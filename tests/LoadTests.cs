@@ -49,10 +49,11 @@ public class LoadTests
         AssetStore.Remove(key);
         try
         {
-            Game.Log.Clear();
+            int from = Game.Log.Count;
             var again = Chainloader.Load(typeof(EchoProvidencePlugin).Assembly);
-            Assert.True(Game.Logged("Failed to build Echo of Providence survivor", LogLevel.Error));
-            Assert.False(Game.Logged("survivor registered"));
+            var lines = Game.Log.Skip(from).Select(e => (e.Level, text: e.Data.ToString())).ToList();
+            Assert.Contains(lines, l => l.Level == LogLevel.Error && l.text.Contains("Failed to build Echo of Providence survivor"));
+            Assert.DoesNotContain(lines, l => l.text.Contains("survivor registered"));
             Assert.Equal(survivors, ContentManager.survivorDefs.Count);
             Assert.Equal(bodies, ContentManager.bodyPrefabs.Count);
             Assert.Equal(skills, ContentManager.skillDefs.Count);

@@ -206,6 +206,7 @@ namespace RoR2
             model = Child(mb, mdl ?? "mdl" + name.Replace("Body", ""), Vector3.zero, typeof(CharacterModel), typeof(HurtBoxGroup)).transform;
             var ml = g.GetComponent<ModelLocator>();
             ml.modelBaseTransform = mb; ml.modelTransform = model;
+            model.GetComponent<CharacterModel>().body = b;   // set on the prefab, as the game's are
             g.GetComponent<CharacterDirection>().targetTransform = mb;
             var hbGo = Child(model, "HurtBox", Vector3.zero, typeof(CapsuleCollider), typeof(HurtBox));
             hbGo.layer = LayerIndex.entityPrecise.intVal;

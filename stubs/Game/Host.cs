@@ -78,11 +78,12 @@ namespace RoR2
 
         static ModelSkinController ModelSkin(CharacterBody b) => b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
 
-        /// Spawns a body from its prefab for a master; setup runs before the body's Start.
+        /// Spawns a body from its prefab for a master, its feet at pos; setup runs before the body's Start.
         internal static CharacterBody Spawn(GameObject prefab, Vector3 pos, Quaternion rot, CharacterMaster master, Action<CharacterBody> setup)
         {
             var go = Instantiate(prefab, pos, rot);
             var body = go.GetComponent<CharacterBody>();
+            go.transform.position += pos - body.footPosition;   // stands on the spawn point
             body.master = master;
             if (master) master.body = body;
             var team = go.GetComponent<TeamComponent>() ?? go.AddComponent<TeamComponent>();

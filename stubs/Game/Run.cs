@@ -341,14 +341,15 @@ namespace RoR2.Achievements
                 if (def?.serverTrackerType == null) return;
                 server = (BaseServerAchievement)Activator.CreateInstance(def.serverTrackerType, true);
                 server.owner = this;
-                server.serverAchievementTracker = new ServerAchievementTracker { networkUser = localUser?.currentNetworkUser };
+                server.serverAchievementTracker = new ServerAchievementTracker { user = localUser };
                 server.OnInstall();
             }
             else { var s = server; server = null; s.OnUninstall(); }
         }
         public void Grant() { if (!uninstalled) AchievementManager.Granted(this); }
     }
-    public class ServerAchievementTracker { public NetworkUser networkUser; }
+    /// The user's network user, which in the game outlives the runs (its master is the current one).
+    public class ServerAchievementTracker { internal LocalUser user; public NetworkUser networkUser => user?.currentNetworkUser; }
     public abstract class BaseServerAchievement
     {
         internal BaseAchievement owner;

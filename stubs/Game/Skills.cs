@@ -98,7 +98,7 @@ namespace EntityStates
         }
     }
 
-    /// The main state: movement from the input bank, and the four skill buttons pressing their slots.
+    /// The main state: movement from the input bank, the four skill buttons pressing their slots, the walk speed parameter.
     public class GenericCharacterMain : BaseState
     {
         public override void FixedUpdate()
@@ -116,6 +116,8 @@ namespace EntityStates
             }
             Press(sl.primary, ib.skill1); Press(sl.secondary, ib.skill2); Press(sl.utility, ib.skill3); Press(sl.special, ib.skill4);
         }
+        /// The animation parameters: the walk animation runs at the body's move speed.
+        public override void Update() { base.Update(); var a = GetModelAnimator(); if (a && characterBody) a.SetFloat("walkSpeed", characterBody.moveSpeed); }
     }
     public class SpawnTeleporterState : BaseState { }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Animator, animation clips and particle systems (UnityEngine): plain holders of
 // the values the plug-in sets and reads. An Animator plays named states by hash, with layers and
-// float parameters; clips sample nothing (no skeleton animation) but keep their name and length.
+// float parameters; clips keep their name and length, and a sample turns the rig's bones by a placeholder pose.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,12 @@ namespace UnityEngine
     {
         public float length { get; set; } = 1f;
         public bool legacy { get; set; }
-        public void SampleAnimation(GameObject go, float time) { }
+        /// Poses every skinned bone under go: turned about x by 90 degrees times the sampled fraction of the clip.
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var r in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                foreach (var b in r.bones) if (b) b.localRotation = Quaternion.AngleAxis(90f * time / length, Vector3.right);
+        }
     }
     public class RuntimeAnimatorController : Object
     {
