@@ -225,6 +225,8 @@ namespace RoR2
         {
             var g = Body(name, token, radius, height, hp, damage, out var model);
             Show(model, MeshChild(model, name.Replace("Body", "Mesh"), new Vector3(0f, height / 2f, 0f), new Vector3(radius * 2f, height, radius * 2f), Mat("mat" + name, Std, ("_Color", c))).GetComponent<Renderer>());
+            // the core (where aim and homing go) at mid-body
+            g.GetComponent<CharacterBody>().overrideCoreTransform = Child(g.transform, "Core", new Vector3(0f, height / 2f, 0f)).transform;
             if (speech == null) return g;
             g.AddComponent(speech);
             var b = g.GetComponent<CharacterBody>();

@@ -256,7 +256,7 @@ namespace RoR2
             stopwatch = 0f;
             var ray = input ? input.GetAimRay() : new Ray(transform.position, transform.forward);
             target = HurtBoxes.Hostile(team ? team.teamIndex : TeamIndex.None, gameObject, AttackerFiltering.NeverHitSelf)
-                .Select(hb => (hb, d: hb.transform.position - ray.origin))
+                .Select(hb => (hb, d: (hb.collider ? hb.collider.Center : hb.transform.position) - ray.origin))
                 .Where(x => x.d.magnitude <= maxTrackingDistance && Vector3.Angle(ray.direction, x.d) <= maxTrackingAngle)
                 .OrderBy(x => Vector3.Angle(ray.direction, x.d)).Select(x => x.hb).FirstOrDefault();
         }
