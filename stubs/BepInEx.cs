@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -112,10 +111,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string name) { SourceName = name; }
         public void Log(LogLevel l, object data) => Logger.Raise(this, l, data);
-        public void LogFatal(object d) => Log(LogLevel.Fatal, d);
         public void LogError(object d) => Log(LogLevel.Error, d);
         public void LogWarning(object d) => Log(LogLevel.Warning, d);
-        public void LogMessage(object d) => Log(LogLevel.Message, d);
         public void LogInfo(object d) => Log(LogLevel.Info, d);
         public void LogDebug(object d) => Log(LogLevel.Debug, d);
     }

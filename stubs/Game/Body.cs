@@ -82,12 +82,6 @@ namespace RoR2
     public class TeamComponent : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.Neutral;
-        public static bool AreTeamsHostile(TeamIndex a, TeamIndex b) => a != b || a == TeamIndex.Monster && false;
-    }
-    public static class FriendlyFireManager
-    {
-        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attacker) =>
-            !victim || !victim.body || !victim.body.teamComponent || victim.body.teamComponent.teamIndex != attacker;
     }
 
     public class HealthComponent : MonoBehaviour
@@ -98,9 +92,6 @@ namespace RoR2
         public bool alive => health > 0f && !dead;
         bool dead;
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float fullCombinedHealth => fullHealth + (body ? body.maxBarrier : 0f);
-        public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => combinedHealth / Mathf.Max(1f, fullCombinedHealth);
         public float lastHitTime { get; private set; } = -1f;
         void Awake() { body = GetComponent<CharacterBody>(); }
         public void AddBarrier(float v) { if (alive) barrier = Mathf.Min(barrier + v, body ? body.maxBarrier : v); }
@@ -150,12 +141,12 @@ namespace RoR2
         }
     }
     public class SetStateOnHurt : MonoBehaviour { public bool canBeHitStunned = true, canBeStunned = true, canBeFrozen = true; }
-    public class DeathRewards : MonoBehaviour { public uint goldReward, expReward; }
+    public class DeathRewards : MonoBehaviour { public uint goldReward; }
 
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
-        public bool canStack, isDebuff, isHidden, isCooldown;
+        public bool canStack, isDebuff;
         public Color buffColor = Color.white;
         public Sprite iconSprite;
     }
@@ -167,8 +158,6 @@ namespace RoR2
         public bool isBoss;
         internal CharacterBody body;
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
-        public NetworkUser playerCharacterMasterController => null;
         public static readonly List<CharacterMaster> readOnlyInstancesList = new List<CharacterMaster>();
         void Awake() => readOnlyInstancesList.Add(this);
         void OnDestroy() => readOnlyInstancesList.Remove(this);
@@ -217,10 +206,8 @@ namespace RoR2
         public float attackSpeed => baseAttackSpeed + levelAttackSpeed * (level - 1f);
         public float moveSpeed => (baseMoveSpeed + levelMoveSpeed * (level - 1f)) * (HasBuff(RoR2Content.Buffs.Entangle) ? 0f : 1f) * (isSprinting ? sprintingSpeedMultiplier : 1f);
         public float jumpPower => baseJumpPower + levelJumpPower * (level - 1f);
-        public float maxJumpCount => baseJumpCount;
         public float maxBarrier => maxHealth + maxShield;
         public float maxShield => baseMaxShield + levelMaxShield * (level - 1f);
-        public float acceleration => baseAcceleration;
         public bool isSprinting { get; set; }
         public bool hasEffectiveAuthority => true;
         public bool hasAuthority => true;
@@ -248,7 +235,6 @@ namespace RoR2
         public float radius { get { var cap = GetComponent<CapsuleCollider>(); return cap ? cap.radius * Mathf.Abs(transform.lossyScale.x) : 1f; } }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public GameObject masterObject => master ? master.gameObject : null;
 
         readonly Dictionary<BuffIndex, int> buffs = new Dictionary<BuffIndex, int>();
         readonly List<(BuffIndex b, float until)> timed = new List<(BuffIndex, float)>();
@@ -268,7 +254,6 @@ namespace RoR2
         public void RemoveBuff(BuffDef d) { if (d) RemoveBuff(d.buffIndex); }
         public void AddTimedBuff(BuffDef d, float secs) { if (!d) return; AddBuff(d.buffIndex); timed.Add((d.buffIndex, Time.time + secs)); }
         public void AddTimedBuff(BuffIndex i, float secs) => AddTimedBuff(BuffCatalog.GetBuffDef(i), secs);
-        public void RecalculateStats() { }
         public bool RollCrit() => Util.CheckRoll(crit);
 
         void Awake()

@@ -21,14 +21,12 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public LayerMask collisionMask => -1;
         public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, transparentFX = new LayerIndex { intVal = 1 },
             ignoreRaycast = new LayerIndex { intVal = 2 }, ragdoll = new LayerIndex { intVal = 8 }, noCollision = new LayerIndex { intVal = 10 },
             world = new LayerIndex { intVal = Physics.WorldLayer }, entityPrecise = new LayerIndex { intVal = 22 }, debris = new LayerIndex { intVal = 13 },
             projectile = new LayerIndex { intVal = 14 }, playerBody = new LayerIndex { intVal = 15 }, enemyBody = new LayerIndex { intVal = 16 },
             fakeActor = new LayerIndex { intVal = 19 }, pickups = new LayerIndex { intVal = 20 };
         public static LayerIndex GetAppropriateFakeLayerForTeam(TeamIndex t) => fakeActor;
-        public static LayerIndex GetAppropriateLayerForTeam(TeamIndex t) => t == TeamIndex.Player ? playerBody : enemyBody;
         public static class CommonMasks
         {
             public static LayerMask characterCollidable(int layer) => world.mask | (layer == fakeActor.intVal ? 0 : playerBody.mask | enemyBody.mask | fakeActor.mask);
@@ -51,8 +49,6 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 f, Vector3 up) => f.sqrMagnitude > 1e-9f ? Quaternion.LookRotation(f, up) : Quaternion.identity;
         public static GameObject FindNetworkObject(NetworkInstanceId id) => NetworkIdentity.Find(id);
         public static bool CheckRoll(float percent, float luck = 0f, CharacterMaster m = null) => UnityEngine.Random.value * 100f < percent;
-        public static bool HasEffectiveAuthority(GameObject go) => go;
-        public static CharacterBody HurtBoxColliderToBody(Collider c) { var hb = c ? c.GetComponent<HurtBox>() : null; return hb && hb.healthComponent ? hb.healthComponent.body : null; }
     }
 
     /// Finds live hurt boxes, one per health component, of teams other than the attacker's.
@@ -133,7 +129,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public NetworkSoundEventIndex impactSound = NetworkSoundEventIndex.Invalid;
-        public bool retriggerTimeout;
         internal HashSet<int> moddedDamageTypes = new HashSet<int>();
         readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
         public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
@@ -189,8 +184,7 @@ namespace RoR2
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public bool applyScale, parentToReferencedTransform, positionAtReferencedTransform;
-        public string soundName = "";
+        public bool applyScale;
     }
     public class DestroyOnTimer : MonoBehaviour
     {
@@ -211,7 +205,6 @@ namespace RoR2
             spawned.Add((prefab.name, data.origin));
         }
         public static void SpawnEffect(EffectIndex i, EffectData data, bool transmit) => SpawnEffect(EffectCatalog.GetEffectDef(i)?.prefab, data, transmit);
-        public static void SimpleEffect(GameObject prefab, Vector3 pos, Quaternion rot, bool transmit) => SpawnEffect(prefab, new EffectData { origin = pos, rotation = rot }, transmit);
         public static void SimpleImpactEffect(GameObject prefab, Vector3 pos, Vector3 normal, bool transmit) => SpawnEffect(prefab, new EffectData { origin = pos, rotation = Util.QuaternionSafeLookRotation(normal) }, transmit);
     }
 
@@ -220,9 +213,8 @@ namespace RoR2
     {
         public Wave wave;
         public float duration, radius;
-        public bool amplitudeTimeDecay, scaleShakeRadiusWithLocalScale;
+        public bool amplitudeTimeDecay;
         float age;
-        public float CurrentAmplitude => wave.amplitude * (amplitudeTimeDecay ? 1f - Mathf.Clamp01(age / Mathf.Max(1e-4f, duration)) : 1f);
         void Update() { age += Time.deltaTime; }
     }
 

@@ -20,9 +20,7 @@ namespace KinematicCharacterController
         internal float ungroundUntil;
         public float Radius => CapsuleRadius;
         public float Height => CapsuleHeight;
-        public Vector3 TransientPosition => transform.position;
         public void SetPosition(Vector3 p, bool bypassInterpolation = true) => transform.position = p;
-        public void SetRotation(Quaternion r, bool bypassInterpolation = true) => transform.rotation = r;
         public void SetPositionAndRotation(Vector3 p, Quaternion r, bool bypassInterpolation = true) { transform.position = p; transform.rotation = r; }
         public void ForceUnground(float time = 0.1f) => ungroundUntil = Time.time + time;
         public void RebuildCollidableLayers() => CollidableLayers = RoR2.LayerIndex.CommonMasks.characterCollidable(gameObject.layer);
@@ -75,7 +73,6 @@ namespace RoR2
         public Transform targetTransform;
         public float turnSpeed = 720f;
         public Vector3 forward { get => transform.forward; set { value.y = 0f; if (value.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(value); } }
-        public float yaw { get => transform.eulerAngles.y; set => transform.rotation = Quaternion.Euler(0f, value, 0f); }
         void Update() { if (moveVector.sqrMagnitude > 0.01f) forward = Vector3.RotateTowards(forward, moveVector, turnSpeed * Mathf.Deg2Rad * Time.deltaTime, 0f); }
     }
 
@@ -86,11 +83,10 @@ namespace RoR2
         {
             public bool down; bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool d) { wasDown = down; down = d; }
         }
         public Vector3 moveVector, aimDirection = Vector3.forward;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         CharacterBody body;
         void Awake() { body = GetComponent<CharacterBody>(); }
         // Each step ends (after the state machines read it) with the buttons' states carried over, so a
@@ -103,7 +99,6 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool autoUpdateModelTransform = true, dontDetatchFromParent = true;
     }
 
     public class ChildLocator : MonoBehaviour
@@ -112,7 +107,6 @@ namespace RoR2
         [SerializeField] NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
         public void Set(params NameTransformPair[] p) => transformPairs = p;
         public Transform FindChild(string n) => transformPairs.FirstOrDefault(p => p.name == n).transform;
-        public int FindChildIndex(string n) => Array.FindIndex(transformPairs, p => p.name == n);
     }
 
     public class CharacterModel : MonoBehaviour
@@ -124,12 +118,9 @@ namespace RoR2
             public Material defaultMaterial;
             public UnityEngine.AddressableAssets.AssetReferenceT<Material> defaultMaterialAddress;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
         }
-        [Serializable] public struct LightInfo { public Light light; public Color defaultColor; }
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
-        public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
         public int invisibilityCount;
         internal readonly List<TemporaryOverlayInstance> overlays = new List<TemporaryOverlayInstance>();
         public bool isVisible => invisibilityCount <= 0;
@@ -249,7 +240,7 @@ namespace RoR2
     {
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
+        public bool isBullseye;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent && healthComponent.body ? healthComponent.body.teamIndex : TeamIndex.None;
         public bool active => gameObject.activeInHierarchy && (!hurtBoxGroup || hurtBoxGroup.hurtBoxesDeactivatorCounter <= 0);

@@ -44,7 +44,6 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string name) => (BodyIndex)bodies.FindIndex(b => b && b.name == name);
         public static GameObject GetBodyPrefab(BodyIndex i) => i >= 0 && (int)i < bodies.Count ? bodies[(int)i] : null;
         public static GameObject FindBodyPrefab(string name) => bodies.FirstOrDefault(b => b && b.name == name);
-        public static IEnumerable<GameObject> allBodyPrefabs => bodies;
     }
     public static class BuffCatalog
     {
@@ -97,7 +96,6 @@ namespace RoR2
     {
         public static readonly Dictionary<string, string> customTokens = new Dictionary<string, string>();
         public static string GetString(string token) => token != null && customTokens.TryGetValue(token, out var s) ? s : token;
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 
     public class SurvivorDef : ScriptableObject
@@ -117,7 +115,7 @@ namespace RoR2
     }
     public class NetworkSoundEventDef : ScriptableObject { public string eventName; public Audio.NetworkSoundEventIndex index; }
     public class CharacterSpawnCard : ScriptableObject { public GameObject prefab; }
-    public class GameEndingDef : ScriptableObject { public bool isWin; public string endingTextToken; }
+    public class GameEndingDef : ScriptableObject { public bool isWin; }
 
     public static class RoR2Content
     {
@@ -266,7 +264,6 @@ namespace RoR2
     {
         static readonly Dictionary<string, AchievementDef> defs = new Dictionary<string, AchievementDef>();
         static readonly List<BaseAchievement> installed = new List<BaseAchievement>();
-        public static IEnumerable<AchievementDef> allAchievementDefs => defs.Values;
         public static AchievementDef GetAchievementDef(string id) => defs.TryGetValue(id, out var d) ? d : null;
         internal static void Init()
         {
@@ -316,7 +313,6 @@ namespace RoR2.Achievements
         BaseServerAchievement server;
         bool bodyMet, uninstalled;
         protected virtual BodyIndex LookUpRequiredBodyIndex() => BodyIndex.None;
-        public BodyIndex requiredBodyIndex => LookUpRequiredBodyIndex();
         protected bool meetsBodyRequirement => bodyMet;
         public virtual void OnInstall() { CheckBody(); }
         public virtual void OnUninstall() { }

@@ -296,7 +296,7 @@ namespace RoR2
             if (!IsReady()) return false;
             int before = stock;
             skillDef.OnExecute(this);
-            return stock != before || !skillDef.stockToConsume.Equals(0) == false;
+            return stock != before;
         }
         public void AddOneStock() { if (stock < maxStock) stock++; }
         public void DeductStock(int n) => stock = Math.Max(0, stock - n);
@@ -323,7 +323,6 @@ namespace RoR2
         [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
     }
 
     public class EntityStateMachine : MonoBehaviour
@@ -333,7 +332,6 @@ namespace RoR2
         public EntityStates.EntityState state { get; private set; }
         EntityStates.EntityState nextState;
         public bool destroying { get; private set; }
-        public CommonComponentCache commonComponents => new CommonComponentCache(gameObject);
         public struct CommonComponentCache
         {
             public CharacterBody characterBody; public CharacterMotor characterMotor; public InputBankTest inputBank;
@@ -369,7 +367,6 @@ namespace RoR2
             SetNextState(s);
             return true;
         }
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
 
         void FixedUpdate() => On.RoR2.EntityStateMachine.RunFixedUpdate(this);
         void Update() => On.RoR2.EntityStateMachine.RunUpdate(this);

@@ -33,9 +33,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int shortNameHash { get; internal set; }
-        public int fullPathHash => shortNameHash;
-        public float normalizedTime { get; internal set; }
-        public bool IsName(string n) => Animator.StringToHash(n) == shortNameHash;
     }
     public class Animator : Behaviour
     {
@@ -44,14 +41,11 @@ namespace UnityEngine
         readonly Dictionary<int, float> weights = new Dictionary<int, float>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
         public static int StringToHash(string s) { unchecked { int h = 23; foreach (var ch in s) h = h * 31 + ch; return h; } }
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layers.Length : 0;
         public string GetLayerName(int i) => runtimeAnimatorController.layers[i];
         public int GetLayerIndex(string n) => runtimeAnimatorController ? Array.IndexOf(runtimeAnimatorController.layers, n) : -1;
         public float GetLayerWeight(int i) => weights.TryGetValue(i, out var w) ? w : (i == 0 ? 1f : 0f);
-        public void SetLayerWeight(int i, float w) => weights[i] = w;
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController
             ? runtimeAnimatorController.floatParameters.Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float }).ToArray()
             : Array.Empty<AnimatorControllerParameter>();
@@ -60,22 +54,13 @@ namespace UnityEngine
         public void SetFloat(string n, float v, float damp, float dt) => SetFloat(n, v);
         public float GetFloat(string n) => GetFloat(StringToHash(n));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetBool(string n, bool v) => floats[StringToHash(n)] = v ? 1 : 0;
-        public bool GetBool(string n) => GetFloat(n) != 0;
-        public void SetInteger(string n, int v) => floats[StringToHash(n)] = v;
-        public void SetTrigger(string n) { }
-        public void ResetTrigger(string n) { }
         public bool HasState(int layer, int hash) => runtimeAnimatorController && runtimeAnimatorController.states.TryGetValue(layer, out var s) && s.Any(n => StringToHash(n) == hash);
         public void Play(string state, int layer = -1, float t = 0f) => current[Math.Max(0, layer)] = StringToHash(state);
-        public void CrossFadeInFixedTime(string state, float dur, int layer = -1) => Play(state, layer);
-        public void CrossFade(string state, float dur, int layer = -1) => Play(state, layer);
         public void Update(float dt) { }
-        public void Rebind() { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => new AnimatorStateInfo { shortNameHash = current.TryGetValue(layer, out var h) ? h : 0 };
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => default;
         public bool IsInTransition(int layer) => false;
     }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
@@ -109,8 +94,6 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule { ps = this };
         public TrailModule trails => new TrailModule { ps = this };
         public bool isPlaying => playing;
-        public bool isStopped => !playing;
-        public int particleCount => 0;
         public void Play() => playing = true;
         public void Play(bool withChildren) => playing = true;
         public void Stop() => playing = false;
@@ -118,14 +101,11 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior b) => playing = false;
         public void Clear() { }
         public void Clear(bool withChildren) { }
-        public void Emit(int n) { }
-        public void Simulate(float t) { }
 
         public struct MainModule
         {
             internal ParticleSystem ps;
             public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public float startSizeMultiplier { get => ps.startSize.constantMax; set => ps.startSize = new MinMaxCurve(value); }
             public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
             public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
@@ -136,7 +116,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => ps.startRotation; set => ps.startRotation = value; }
             public bool loop { get => ps.looping; set => ps.looping = value; }
             public float duration { get => ps.duration; set => ps.duration = value; }
-            public float simulationSpeed { get => ps.simSpeed; set => ps.simSpeed = value; }
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
         public struct EmissionModule
@@ -144,7 +123,6 @@ namespace UnityEngine
             internal ParticleSystem ps;
             public bool enabled { get => ps.emissionOn; set => ps.emissionOn = value; }
             public float rateOverDistanceMultiplier { get => ps.rateOverDistanceMul; set => ps.rateOverDistanceMul = value; }
-            public float rateOverTimeMultiplier { get => ps.rateOverTimeMul; set => ps.rateOverTimeMul = value; }
         }
         public struct ColorOverLifetimeModule
         {

@@ -14,15 +14,12 @@ namespace UnityEngine
         public static void LogWarning(object o) => sink?.Invoke("[Unity:Warning] " + o);
         public static void LogError(object o) => sink?.Invoke("[Unity:Error] " + o);
         public static void LogException(Exception e) => sink?.Invoke("[Unity:Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float t = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0) { }
     }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static bool quitting { get; private set; }
-        public static string persistentDataPath = System.IO.Path.GetTempPath();
         public static event Action onQuit;
         public static void Quit() { quitting = true; onQuit?.Invoke(); }
     }
@@ -38,7 +35,6 @@ namespace UnityEngine
         }
     }
 
-    public static class Screen { public static int width = 1920, height = 1080; }
 
     public class Shader : Object
     {
@@ -58,11 +54,9 @@ namespace UnityEngine
         internal readonly Dictionary<string, object> props = new Dictionary<string, object>();
         internal HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Material(Shader s) { shader = s; name = s ? s.name : ""; }
         public Material(Material m) { shader = m.shader; name = m.name; foreach (var kv in m.props) props[kv.Key] = kv.Value; keywords = new HashSet<string>(m.keywords); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string n) => props.ContainsKey(n);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id) ?? "");
         public void SetColor(string n, Color c) => props[n] = c;
@@ -73,18 +67,11 @@ namespace UnityEngine
         public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public float GetFloat(int id) => GetFloat(Shader.NameOf(id) ?? "");
-        public void SetInt(string n, int i) => props[n] = (float)i;
-        public int GetInt(string n) => (int)GetFloat(n);
         public void SetTexture(string n, Texture t) => props[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id) ?? "");
-        public void SetVector(string n, Vector4 v) => props[n] = v;
-        public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public string[] GetTexturePropertyNames() => props.Where(p => p.Value is Texture || p.Value == null).Select(p => p.Key).ToArray();
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var kv in m.props) props[kv.Key] = kv.Value; }
     }
 
     public class Texture : Object
@@ -106,7 +93,6 @@ namespace UnityEngine
         public bool isReadable => true;
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * (width - 1)), (int)(v * (height - 1)));
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
         public void ReadPixels(Rect r, int x, int y)
@@ -117,7 +103,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool mips) { }
         public void Apply(bool mips, bool noLonger) { }
-        public byte[] EncodeToPNG() => Array.Empty<byte>();
     }
     public class RenderTexture : Texture
     {
@@ -153,19 +138,13 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Color[] colors { get; set; } = Array.Empty<Color>();
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public int subMeshCount { get; set; } = 1;
         public bool isReadable => true;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetTriangles(List<int> t, int sub) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int sub) => triangles = t;
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetUVs(int ch, List<Vector2> u) => uv = u.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void RecalculateNormals() => normals = vertices.Select(v => v.normalized).ToArray();
         public void RecalculateBounds()
         {
@@ -190,16 +169,12 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public virtual Bounds bounds => new Bounds(transform.position, lossySize);
         Vector3 lossySize { get { var s = transform.lossyScale; return new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); } }
-        public void SetPropertyBlock(MaterialPropertyBlock b) { }
-        public void GetPropertyBlock(MaterialPropertyBlock b) { }
     }
     public class MaterialPropertyBlock
     {
@@ -241,12 +216,9 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
         public LineAlignment alignment { get; set; }
         public void SetPosition(int i, Vector3 p) => pts[i] = p;
-        public Vector3 GetPosition(int i) => pts[i];
-        public void SetPositions(Vector3[] p) { pts = (Vector3[])p.Clone(); }
     }
     public enum LineTextureMode { Stretch, Tile }
     public enum LineAlignment { View, TransformZ }
@@ -255,7 +227,6 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; }
         public float widthMultiplier { get; set; } = 1f;
@@ -296,7 +267,6 @@ namespace UnityEngine
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1)) { ease = true };
         public static AnimationCurve Constant(float t0, float t1, float v) => Linear(t0, v, t1, v);
         bool ease;
-        public void AddKey(float t, float v) { keys = keys.Append(new Keyframe(t, v)).OrderBy(k => k.time).ToArray(); }
         public float Evaluate(float t)
         {
             if (keys.Length == 0) return 0f;
@@ -341,12 +311,8 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int GetMask(params string[] names) => 0;
-        public static string LayerToName(int l) => "Layer" + l;
-        public static int NameToLayer(string n) => 0;
     }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -399,20 +365,13 @@ namespace UnityEngine
             return d.magnitude <= r ? p : axisPt + d.normalized * r;
         }
     }
-    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 f, ForceMode m = ForceMode.Force) => velocity += m == ForceMode.VelocityChange || m == ForceMode.Acceleration ? f : f / Mathf.Max(0.01f, mass);
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion q) => transform.rotation = q;
     }
 
     /// Queries against the scene's enabled colliders on the layers asked for. The ground is the
@@ -475,26 +434,11 @@ namespace UnityEngine
             Colliders(mask, q).Where(c => (c.ClosestPoint(p) - p).magnitude <= r).ToArray();
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask) => OverlapSphere(p, r, mask, QueryTriggerInteraction.UseGlobal);
         public static Collider[] OverlapSphere(Vector3 p, float r) => OverlapSphere(p, r, AllLayers);
-        public static Collider[] OverlapBox(Vector3 c, Vector3 half, Quaternion rot, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(mask, q).Where(col =>
-            {
-                var l = Quaternion.Inverse(rot) * (col.ClosestPoint(c) - c);
-                var lc = Quaternion.Inverse(rot) * (col.transform.position - c);
-                bool In(Vector3 v) => Mathf.Abs(v.x) <= half.x && Mathf.Abs(v.y) <= half.y && Mathf.Abs(v.z) <= half.z;
-                return In(l) || In(lc);
-            }).ToArray();
-        public static bool CheckSphere(Vector3 p, float r, int mask) => OverlapSphere(p, r, mask).Length > 0;
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void SyncTransforms() { }
     }
 
     public class Camera : Behaviour
     {
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault();
-        public float fieldOfView { get; set; } = 60f;
-        public RenderTexture targetTexture { get; set; }
-        public void Render() { }
-        public Vector3 WorldToScreenPoint(Vector3 p) => p;
     }
 }
 
@@ -503,9 +447,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
 }
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-    public class UnityEvent { readonly List<UnityAction> l = new List<UnityAction>(); public void AddListener(UnityAction a) => l.Add(a); public void RemoveListener(UnityAction a) => l.Remove(a); public void Invoke() { foreach (var a in l.ToArray()) a(); } }
-}
-namespace UnityEngine.Playables { public class PlayableDirector : Behaviour { } }
+// Namespaces the plug-in imports but takes nothing from.
+namespace UnityEngine.Events { internal class Namespace { } }
+namespace UnityEngine.Playables { internal class Namespace { } }

@@ -10,7 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -19,8 +18,6 @@ namespace UnityEngine
         internal bool destroyed;
         string _name = "";
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -217,7 +214,6 @@ namespace UnityEngine
             if (!prefab) sceneObjects.Add(this);
         }
 
-        public bool activeSelf => activeSelfField;
         public bool activeInHierarchy => activeSelfField && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool InScene => !isPrefab && !destroyed;
 
@@ -406,10 +402,8 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; routines.Remove(c); } }
         public void StopCoroutine(IEnumerator e) { foreach (var c in routines.ToArray()) if (c.stack.Contains(e)) StopCoroutine(c); }
-        public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
         public void Invoke(string method, float time) => StartCoroutine(InvokeLater(method, time));
         IEnumerator InvokeLater(string method, float time) { yield return new WaitForSeconds(time); Call(method); }
-        public void CancelInvoke() { }
         public static void print(object o) => Debug.Log(o);
     }
 
@@ -461,10 +455,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float fixedTime => time;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => time;
         public static int frameCount { get; internal set; }
     }
 
@@ -519,10 +509,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public bool hasChanged { get; set; }
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent ? _parent.root : this;
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
@@ -536,11 +524,6 @@ namespace UnityEngine
             if (gameObject && _parent && gameObject.isPrefab && !_parent.gameObject.isPrefab) gameObject.Activate();
         }
         static float Div(float a, float b) => Mathf.Abs(b) < 1e-9f ? 0f : a / b;
-        public void SetSiblingIndex(int i) { if (!_parent) return; _parent.children.Remove(this); _parent.children.Insert(Mathf.Clamp(i, 0, _parent.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public int GetSiblingIndex() => _parent ? _parent.children.IndexOf(this) : 0;
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform p) { for (var t = this; t; t = t._parent) if (t == p) return true; return false; }
 
         public Vector3 position
@@ -555,13 +538,10 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => _parent ? Vector3.Scale(_parent.lossyScale, localScale) : localScale;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 v) => position + rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformPoint(Vector3 w)
@@ -570,9 +550,6 @@ namespace UnityEngine
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) { var s = lossyScale; var l = Quaternion.Inverse(rotation) * v; return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z)); }
         public void Translate(Vector3 v) => position += TransformDirection(v);
         public void Translate(Vector3 v, Space s) => position += s == Space.World ? v : TransformDirection(v);
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
@@ -580,7 +557,6 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
         public void Rotate(Vector3 axis, float angle, Space s) { if (s == Space.World) rotation = Quaternion.AngleAxis(angle, axis) * rotation; else Rotate(axis, angle); }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Vector3 p) => LookAt(p, Vector3.up);
         public void LookAt(Vector3 p, Vector3 up) { var d = p - position; if (d.sqrMagnitude > 1e-9f) rotation = Quaternion.LookRotation(d, up); }
         public void LookAt(Transform t) => LookAt(t.position);

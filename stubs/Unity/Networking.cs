@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
         public static void Spawn(GameObject go) { }
         public static void Destroy(GameObject go) => Object.Destroy(go);
     }
-    public static class NetworkClient { public static bool active = true; }
 
     public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
     {
@@ -35,7 +34,6 @@ namespace UnityEngine.Networking
         internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         NetworkInstanceId id;
         public bool localPlayerAuthority { get; set; }
-        public bool serverOnly { get; set; }
         public bool hasAuthority => true;
         public bool isServer => NetworkServer.active;
         public bool isClient => true;
@@ -71,7 +69,6 @@ namespace UnityEngine.Networking
         public void Write(Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         public void Write(NetworkInstanceId id) => w.Write(id.Value);
         public void Write(GameObject go) => Write(go && go.GetComponent<NetworkIdentity>() ? go.GetComponent<NetworkIdentity>().netId : NetworkInstanceId.Invalid);
-        public void WritePackedUInt32(uint v) => w.Write(v);
     }
     public class NetworkReader
     {
@@ -85,24 +82,17 @@ namespace UnityEngine.Networking
         public byte ReadByte() => r.ReadByte();
         public string ReadString() => r.ReadString();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
-        public GameObject ReadGameObject() => NetworkIdentity.Find(ReadNetworkId());
-        public uint ReadPackedUInt32() => r.ReadUInt32();
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
     public struct AsyncOperationHandle<T>
     {
         internal T result; internal Exception error;
         public T Result => result;
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public T WaitForCompletion() { if (error != null) throw error; return result; }
-        public event Action<AsyncOperationHandle<T>> Completed { add => value(this); remove { } }
     }
 }
 
