@@ -88,11 +88,9 @@ namespace RoR2
     {
         public CharacterBody body;
         public float health = 100f, shield, barrier;
-        public bool godMode;
         public bool alive => health > 0f && !dead;
         bool dead;
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float lastHitTime { get; private set; } = -1f;
         void Awake() { body = GetComponent<CharacterBody>(); }
         public void AddBarrier(float v) { if (alive) barrier = Mathf.Min(barrier + v, body ? body.maxBarrier : v); }
         public float Heal(float v, object procMask = null) { if (!alive || v <= 0f || health >= fullHealth) return 0; var was = health; health = Mathf.Min(fullHealth, health + v); return health - was; }
@@ -102,7 +100,7 @@ namespace RoR2
         public void TakeDamage(DamageInfo info)
         {
             if (!alive || info == null) return;
-            if (godMode || body && (body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || body.HasBuff(RoR2Content.Buffs.Immune))) { info.rejected = true; return; }
+            if (body && (body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || body.HasBuff(RoR2Content.Buffs.Immune))) { info.rejected = true; return; }
             float dmg = info.damage * (info.crit ? 2f : 1f);
             float armor = body ? body.armor : 0f;
             dmg *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
@@ -111,7 +109,6 @@ namespace RoR2
             float fromShield = Mathf.Min(shield, left); shield -= fromShield; left -= fromShield;
             if ((info.damageType.damageType & DamageType.NonLethal) != 0) left = Mathf.Min(left, health - 1f);
             health -= left;
-            lastHitTime = Time.time;
             if (body && body.characterMotor) body.characterMotor.velocity += info.force / Mathf.Max(1f, body.characterMotor.mass);
             var report = new DamageReport(info, this, dmg);
             GlobalEventManager.DamageDealt(report);
@@ -133,7 +130,6 @@ namespace RoR2
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
         public void OnDeath()
         {
-            var body = GetComponent<CharacterBody>();
             foreach (var m in idleStateMachine) if (m) m.SetNextState(new EntityStates.Idle());
             if (deathStateMachine && deathState.stateType != null)
                 deathStateMachine.SetNextState(EntityStateCatalog.InstantiateState(deathState), true);
@@ -266,7 +262,6 @@ namespace RoR2
             modelLocator = GetComponent<ModelLocator>();
             teamComponent = GetComponent<TeamComponent>();
             rigidbody = GetComponent<Rigidbody>();
-            if (bodyIndex == BodyIndex.None) bodyIndex = BodyCatalog.FindBodyIndex(gameObject);
             instances.Add(this);
         }
         void Start()

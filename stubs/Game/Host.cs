@@ -37,14 +37,12 @@ namespace RoR2
             if (instance) Destroy(instance.gameObject);
             var run = new GameObject("Run").AddComponent<Run>();
             run.selectedDifficulty = difficulty;
-            var profile = GameHost.user?.userProfile ?? new UserProfile();
-            var sd = SurvivorCatalog.FindSurvivorDef(survivorName);
             if (survivorName == null) return run;
-            if (!sd || !profile.HasUnlockable(sd.unlockableDef))
-            {
-                GameHost.Say($"survivor {survivorName} is {(sd ? "locked" : "missing")}");
-                return run;
-            }
+            var profile = GameHost.user?.userProfile ?? new UserProfile();
+            bool Open(UnlockableDef u, string what) { if (profile.HasUnlockable(u)) return true; GameHost.Say(what + " is locked"); return false; }
+            var sd = SurvivorCatalog.FindSurvivorDef(survivorName);
+            if (!sd) { GameHost.Say($"survivor {survivorName} is missing"); return run; }
+            if (!Open(sd.unlockableDef, "survivor " + survivorName)) return run;
             var master = new GameObject(survivorName + "Master").AddComponent<CharacterMaster>();
             master.bodyPrefab = sd.bodyPrefab; master.teamIndex = TeamIndex.Player;
             var nu = master.gameObject.AddComponent<NetworkUser>();
@@ -56,19 +54,14 @@ namespace RoR2
             {
                 b.isPlayerControlled = true;
                 var msc = ModelSkin(b);
-                if (msc && skin > 0 && skin < msc.skins.Length)
-                {
-                    if (profile.HasUnlockable(msc.skins[skin].unlockableDef)) b.skinIndex = (uint)skin;
-                    else GameHost.Say($"skin {msc.skins[skin].name} is locked");
-                }
+                if (msc && skin > 0 && skin < msc.skins.Length && Open(msc.skins[skin].unlockableDef, "skin " + msc.skins[skin].name)) b.skinIndex = (uint)skin;
                 var slots = b.GetComponent<SkillLocator>();
                 var gs = new[] { slots.primary, slots.secondary, slots.utility, slots.special };
                 for (int i = 0; i < gs.Length && variants != null && i < variants.Length; i++)
                 {
                     if (!gs[i] || !gs[i].skillFamily || variants[i] <= 0 || variants[i] >= gs[i].skillFamily.variants.Length) continue;
                     var v = gs[i].skillFamily.variants[variants[i]];
-                    if (profile.HasUnlockable(v.unlockableDef)) gs[i].SetBaseSkill(v.skillDef);
-                    else GameHost.Say($"skill {v.skillDef.skillName} is locked");
+                    if (Open(v.unlockableDef, "skill " + v.skillDef.skillName)) gs[i].SetBaseSkill(v.skillDef);
                 }
             });
             run.player = body;
@@ -99,7 +92,8 @@ namespace RoR2
             if (!prefab) throw new ArgumentException("No body " + bodyName);
             var master = new GameObject(bodyName + "Master").AddComponent<CharacterMaster>();
             master.bodyPrefab = prefab; master.teamIndex = TeamIndex.Monster; master.isBoss = boss;
-            return Spawn(prefab, pos, Quaternion.LookRotation(new Vector3(-pos.x, 0f, -pos.z).sqrMagnitude > 0.01f ? new Vector3(-pos.x, 0f, -pos.z) : Vector3.forward), master, b => b.isBoss = boss);
+            var face = new Vector3(-pos.x, 0f, -pos.z);   // towards the origin, where the player starts
+            return Spawn(prefab, pos, Quaternion.LookRotation(face.sqrMagnitude > 0.01f ? face : Vector3.forward), master, b => b.isBoss = boss);
         }
     }
 }

@@ -86,12 +86,12 @@ namespace RoR2
             public void PushState(bool d) { wasDown = down; down = d; }
         }
         public Vector3 moveVector, aimDirection = Vector3.forward;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
+        public ButtonState skill1, skill2, skill3, skill4, jump;
         CharacterBody body;
         void Awake() { body = GetComponent<CharacterBody>(); }
         // Each step ends (after the state machines read it) with the buttons' states carried over, so a
         // press is "just pressed" for one step.
-        void FixedUpdate() { skill1.PushState(skill1.down); skill2.PushState(skill2.down); skill3.PushState(skill3.down); skill4.PushState(skill4.down); jump.PushState(jump.down); sprint.PushState(sprint.down); }
+        void FixedUpdate() { skill1.PushState(skill1.down); skill2.PushState(skill2.down); skill3.PushState(skill3.down); skill4.PushState(skill4.down); jump.PushState(jump.down); }
         public Vector3 aimOrigin => body ? body.aimOrigin : transform.position;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }

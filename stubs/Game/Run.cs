@@ -34,12 +34,11 @@ namespace RoR2
             bodies.Clear(); bodies.AddRange(all);
             for (int i = 0; i < bodies.Count; i++) { var b = bodies[i].GetComponent<CharacterBody>(); if (b) b.bodyIndex = (BodyIndex)i; }
         }
-        public static BodyIndex FindBodyIndex(GameObject prefab)
+        /// A body's index, from the prefab or any instance of it (the index is copied with it).
+        public static BodyIndex FindBodyIndex(GameObject body)
         {
-            if (!prefab) return BodyIndex.None;
-            int i = bodies.IndexOf(prefab);
-            if (i < 0) i = bodies.FindIndex(b => b && b.name == prefab.name.Replace("(Clone)", ""));
-            return (BodyIndex)i;
+            var b = body ? body.GetComponent<CharacterBody>() : null;
+            return b ? b.bodyIndex : BodyIndex.None;
         }
         public static BodyIndex FindBodyIndex(string name) => (BodyIndex)bodies.FindIndex(b => b && b.name == name);
         public static GameObject GetBodyPrefab(BodyIndex i) => i >= 0 && (int)i < bodies.Count ? bodies[(int)i] : null;
@@ -62,7 +61,7 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
-        internal static void Init(IEnumerable<SurvivorDef> all) => defs.AddRange(all.Where(d => !defs.Contains(d)));
+        internal static void Init(IEnumerable<SurvivorDef> all) { defs.Clear(); defs.AddRange(all); }
         public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
         public static SurvivorDef FindSurvivorDef(string name) => defs.FirstOrDefault(d => d.cachedName == name);
     }
@@ -74,7 +73,7 @@ namespace RoR2
     }
     public static class ViewablesCatalog
     {
-        public class Node { public string name; public bool isFolder; public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; } }
+        public class Node { public string name; public bool isFolder; public Node(string name, bool isFolder) { this.name = name; this.isFolder = isFolder; } }
     }
 
     /// Builds the catalogues from the game's own content and what mods registered (the game does this

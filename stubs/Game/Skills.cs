@@ -214,7 +214,7 @@ namespace RoR2.Skills
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool beginSkillCooldownOnSkillEnd, canceledFromSprinting, cancelSprintingOnActivation = true, fullRestockOnAssign = true,
-            isCombatSkill = true, mustKeyPress, resetCooldownTimerOnUse, dontAllowPastMaxStocks, forceSprintDuringState;
+            isCombatSkill = true, mustKeyPress, resetCooldownTimerOnUse, dontAllowPastMaxStocks;
         public virtual bool IsReady(GenericSkill s) => s.stock >= requiredStock;
         public virtual EntityStates.EntityState InstantiateNextState(GenericSkill s)
         {
@@ -286,7 +286,6 @@ namespace RoR2
         public float finalRechargeInterval => Mathf.Max(0.5f, baseRechargeInterval);
         public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
         public bool IsReady() => skillDef && skillDef.IsReady(this);
-        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
 
         /// Picks the family variant at the given index (the loadout's choice).
         public void SetBaseSkill(SkillDef d) { skillDef = d; stepData = new StepData(); if (d && d.fullRestockOnAssign) stock = maxStock; rechargeStopwatch = 0f; }
@@ -294,16 +293,14 @@ namespace RoR2
         public bool ExecuteIfReady()
         {
             if (!IsReady()) return false;
-            int before = stock;
             skillDef.OnExecute(this);
-            return stock != before;
+            return true;
         }
         public void AddOneStock() { if (stock < maxStock) stock++; }
         public void DeductStock(int n) => stock = Math.Max(0, stock - n);
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
         void FixedUpdate()
         {
-            if (!skillDef || stock >= maxStock || baseRechargeInterval <= 0f && skillDef.baseRechargeInterval <= 0f && stock >= maxStock) return;
+            if (!skillDef || stock >= maxStock) return;
             if (skillDef.beginSkillCooldownOnSkillEnd)
             {
                 var m = stateMachine;
@@ -332,11 +329,6 @@ namespace RoR2
         public EntityStates.EntityState state { get; private set; }
         EntityStates.EntityState nextState;
         public bool destroying { get; private set; }
-        public struct CommonComponentCache
-        {
-            public CharacterBody characterBody; public CharacterMotor characterMotor; public InputBankTest inputBank;
-            public CommonComponentCache(GameObject g) { characterBody = g.GetComponent<CharacterBody>(); characterMotor = g.GetComponent<CharacterMotor>(); inputBank = g.GetComponent<InputBankTest>(); }
-        }
         public static EntityStateMachine FindByCustomName(GameObject go, string name) => go ? go.GetComponents<EntityStateMachine>().FirstOrDefault(m => m.customName == name) : null;
 
         void Awake() { state = new EntityStates.Uninitialized { outer = this }; }

@@ -14,7 +14,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         internal bool destroyed;
         string _name = "";
         public virtual string name { get => _name; set => _name = value ?? ""; }
@@ -60,22 +60,18 @@ namespace UnityEngine
             if (original is Component c)
             {
                 var goCopy = CloneGo(c.gameObject, parent, pos, rot, asPrefab);
-                int i = Array.IndexOf(c.gameObject.components.ToArray(), c);
-                return goCopy.components[i];
+                return goCopy.components[c.gameObject.components.IndexOf(c)];
             }
-            var copy = (Object)original.MemberwiseCloneObject();
+            var copy = (Object)original.MemberwiseClone();
+            copy.id = ++nextId;
             copy.name = original.name + "(Clone)";
             return copy;
         }
-        internal object MemberwiseCloneObject() { var o = (Object)MemberwiseClone(); o.ResetId(); return o; }
-        void ResetId() { Unsafe_SetId(this, ++nextId); }
-        static readonly FieldInfo idField = typeof(Object).GetField("id", BindingFlags.NonPublic | BindingFlags.Instance);
-        static void Unsafe_SetId(Object o, int v) => idField.SetValue(o, v);
 
         static GameObject CloneGo(GameObject src, Transform parent, Vector3? pos, Quaternion? rot, bool asPrefab)
         {
             var map = new Dictionary<Object, Object>();
-            var root = CopyTree(src, map, asPrefab);
+            var root = CopyTree(src, map);
             root.name = src.name + (asPrefab ? "" : "(Clone)");
             foreach (var kv in map.ToList())
                 if (kv.Value is Component comp && !(comp is Transform)) Remap(comp, map);
@@ -85,9 +81,10 @@ namespace UnityEngine
             if (!asPrefab && !(parent && parent.gameObject.isPrefab)) root.Activate();
             return root;
         }
-        static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map, bool asPrefab)
+        /// The copy starts as a prefab (out of the scene); CloneGo activates it where it enters the scene.
+        static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var dst = new GameObject(src.name, true) { layer = src.layer, tag = src.tag, activeSelfField = src.activeSelfField, isPrefab = true };
+            var dst = new GameObject(src.name, true) { layer = src.layer, tag = src.tag, activeSelfField = src.activeSelfField };
             map[src] = dst;
             var st = src.transform; var dt = dst.transform;
             dt.localPosition = st.localPosition; dt.localRotation = st.localRotation; dt.localScale = st.localScale;
@@ -107,10 +104,9 @@ namespace UnityEngine
             }
             foreach (var ch in st.children.ToList())
             {
-                var cg = CopyTree(ch.gameObject, map, asPrefab);
+                var cg = CopyTree(ch.gameObject, map);
                 cg.transform.SetParent(dt, false);
             }
-            dst.isPrefab = true;
             return dst;
         }
         static void Remap(object target, Dictionary<Object, Object> map)
@@ -200,7 +196,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-        public GameObject scene => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
@@ -255,7 +250,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => c && t.IsInstanceOfType(c));
         public Component GetComponent(string typeName) => components.FirstOrDefault(c => c && c.GetType().Name == typeName);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && (!(c is Object o) || o); }
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
         public Component[] GetComponents(Type t) => components.Where(c => c && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -274,7 +268,6 @@ namespace UnityEngine
             foreach (var ch in g.transform.children) Collect(ch.gameObject, inactive, res);
         }
         public T GetComponentInParent<T>() { for (var t = transform; t; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null && (!(c is Object o) || o)) return c; } return default; }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { var l = new List<T>(); for (var t = transform; t; t = t.parent) l.AddRange(t.gameObject.GetComponents<T>()); return l.ToArray(); }
         public bool CompareTag(string t) => tag == t;
         public static GameObject Find(string name) => sceneObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -290,15 +283,6 @@ namespace UnityEngine
             }
             return g;
         }
-        public void SendMessage(string method, object arg = null, SendMessageOptions o = SendMessageOptions.DontRequireReceiver)
-        {
-            foreach (var c in components.ToArray())
-            {
-                var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m != null) m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { arg });
-            }
-        }
-
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -312,7 +296,6 @@ namespace UnityEngine
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
@@ -325,8 +308,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
 
     public class Component : Object
     {
@@ -338,15 +319,12 @@ namespace UnityEngine
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool inactive) => gameObject.GetComponentInChildren<T>(inactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool inactive) => gameObject.GetComponentsInChildren<T>(inactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool inactive = false) => gameObject.GetComponentsInParent<T>(inactive);
-        public void SendMessage(string m, object arg = null, SendMessageOptions o = SendMessageOptions.DontRequireReceiver) => gameObject.SendMessage(m, arg, o);
 
         /// Awake (once) then OnEnable, when the component is live in the scene.
         internal virtual void Wake()
@@ -364,7 +342,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Behaviour b && enabledCalled) { enabledCalled = false; Call("OnDisable"); }
+            (this as Behaviour)?.Disabled();
             if (awoken) Call("OnDestroy");
             destroyed = true;
             if (gameObject) gameObject.components.Remove(this);
@@ -402,22 +380,10 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; routines.Remove(c); } }
         public void StopCoroutine(IEnumerator e) { foreach (var c in routines.ToArray()) if (c.stack.Contains(e)) StopCoroutine(c); }
-        public void Invoke(string method, float time) => StartCoroutine(InvokeLater(method, time));
-        IEnumerator InvokeLater(string method, float time) { yield return new WaitForSeconds(time); Call(method); }
-        public static void print(object o) => Debug.Log(o);
     }
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float s) { seconds = s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
