@@ -247,7 +247,7 @@ namespace EchoProvidencePlayable
             cDump = Config.Bind("Debug", "DumpBodyInfo", false, "Write ProvBody component/skill info to the BepInEx log on load.");
         }
 
-        static T Load<T>(string key) where T : UnityEngine.Object
+        internal static T Load<T>(string key) where T : UnityEngine.Object
         {
             try { var h = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(key); return h.WaitForCompletion(); }
             catch (Exception e) { Log.LogWarning("Could not load " + key + ": " + e.Message); return null; }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace EchoProvidencePlayable
 {
@@ -74,15 +73,9 @@ namespace EchoProvidencePlayable
         internal static Material ghostMat => Get<Material>("ghostMat");
         internal static Material overlayMat => Get<Material>("overlayMat");
 
-        static T Load<T>(string path) where T : Object
-        {
-            try { return Addressables.LoadAssetAsync<T>(path).WaitForCompletion(); }
-            catch { return null; }
-        }
-
         static bool init;
         /// <summary>loads every asset once: a green copy scaled to the body, and a tinted twin per palette.
-        /// A missing asset leaves its member null, which every caller allows.</summary>
+        /// A missing asset (Load logs it) leaves its member null, which every caller allows.</summary>
         internal static void Init(float sizeScale)
         {
             if (init) return;
@@ -91,14 +84,14 @@ namespace EchoProvidencePlayable
             {
                 if (path.EndsWith(".mat"))
                 {
-                    var m = Load<Material>(path);
-                    if (!m) { EchoProvidencePlugin.Log.LogWarning("[fx] missing " + path); continue; }
+                    var m = EchoProvidencePlugin.Load<Material>(path);
+                    if (!m) continue;
                     Green.fx[key] = Recolor.ShiftMaterial(m);
                     foreach (var p in Tinted) p.fx[key] = Recolor.ShiftMaterialTo(m, p.hue);
                     continue;
                 }
-                var raw = Load<GameObject>(path);
-                if (!raw) { EchoProvidencePlugin.Log.LogWarning("[fx] missing " + path); continue; }
+                var raw = EchoProvidencePlugin.Load<GameObject>(path);
+                if (!raw) continue;
                 var g = PrefabAPI.InstantiateClone(raw, "Echo_" + key, false);
                 g.transform.localScale *= sizeScale;
                 Recolor.MakeGreen(g);

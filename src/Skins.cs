@@ -3,7 +3,6 @@ using System.Linq;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace EchoProvidencePlayable
 {
@@ -87,8 +86,7 @@ namespace EchoProvidencePlayable
         {
             if (tried) return mat;
             tried = true;
-            try { mat = Addressables.LoadAssetAsync<Material>("RoR2/Base/Titan/matTitanGold.mat").WaitForCompletion(); } catch { }
-            if (!mat) EchoProvidencePlugin.Log.LogWarning("[skin] gold material not found");
+            mat = EchoProvidencePlugin.Load<Material>("RoR2/Base/Titan/matTitanGold.mat");
             return mat;
         }
     }
