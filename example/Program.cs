@@ -31,21 +31,15 @@ static class Program
         // The game, once the plug-ins are in.
         GameHost.Boot();
         GameHost.onMessage += m => Console.WriteLine("[game] " + m);
-        LocalUser.readOnlyLocalUsersList[0].userProfile.onUnlockableGranted += u => Console.WriteLine("[unlock] " + u.cachedName);
+        var profile = LocalUserManager.GetFirstLocalUser().userProfile;
+        profile.onUnlockableGranted += u => Console.WriteLine("[unlock] " + u.cachedName);
         GlobalEventManager.onServerDamageDealt += r => Console.WriteLine(
             $"[hit] {Who(r.attackerBody)} -> {Who(r.victimBody)}: {r.damageDealt:0.0} ({r.damageInfo.damageType.damageSource}), hp {Math.Max(0f, r.victim.health):0}/{r.victim.fullHealth:0}");
         GlobalEventManager.onCharacterDeathGlobal += r => Console.WriteLine($"[kill] {Who(r.attackerBody)} killed {Who(r.victimBody)}");
         Chat.onChatChanged += s => Console.WriteLine("[chat] " + s);
-        // With AutoTest on, the plug-in drives the game itself until it quits.
-        if (plugin.gameObject.GetComponent("AutoTest"))
-        {
-            while (!Application.quitting && Time.time < 600f) PlayerLoop.Step(1f / 60f);
-            Console.WriteLine(Application.quitting ? "[quit]" : "[timeout]");
-            return Application.quitting ? 0 : 1;
-        }
 
         // A locked Echo is earned first: Providence and Mithrix defeated in one run.
-        if (!GameHost.user.userProfile.HasUnlockable(SurvivorCatalog.FindSurvivorDef("EchoProvidence").unlockableDef))
+        if (!profile.HasUnlockable(SurvivorCatalog.FindSurvivorDef("EchoProvidence").unlockableDef))
         {
             Console.WriteLine("[run] the Echo is locked: a run where Providence and Mithrix fall");
             var first = Run.Begin(null);
@@ -59,12 +53,21 @@ static class Program
         Console.WriteLine($"[run] {echo.GetDisplayName()} skin {echo.skinIndex}, skills: " +
             string.Join(", ", new[] { echo.skillLocator.primary, echo.skillLocator.secondary, echo.skillLocator.utility, echo.skillLocator.special }
                 .Select(s => Language.GetString(s.skillDef.skillNameToken))));
+        // With AutoTest on, the plug-in drives the run itself until it quits.
+        if (plugin.gameObject.GetComponent("AutoTest"))
+        {
+            while (!Application.quitting && Time.time < 600f) PlayerLoop.Step(1f / 60f);
+            Console.WriteLine(Application.quitting ? "[quit]" : "[timeout]");
+            return Application.quitting ? 0 : 1;
+        }
         Tick(2f);
 
         string[] names = { "primary", "secondary", "utility", "special" };
         for (int slot = 0; slot < 4; slot++)
         {
-            foreach (var p in new[] { new Vector3(0, 0, 12), new Vector3(-2.5f, 0, 14), new Vector3(2.5f, 0, 16) })
+            // three enemies 12-16 m ahead of where the Echo stands now
+            Vector3 feet = echo.footPosition, f = echo.characterDirection.forward, r = Vector3.Cross(Vector3.up, f);
+            foreach (var p in new[] { feet + f * 12f, feet + f * 14f - r * 2.5f, feet + f * 16f + r * 2.5f })
                 if (!CharacterBody.readOnlyInstancesList.Any(b => b && b != echo && (b.transform.position - p).sqrMagnitude < 4f && b.healthComponent.alive))
                     run.SpawnMonster("LemurianBody", p);
             var target = CharacterBody.readOnlyInstancesList.Where(b => b && b != echo && b.healthComponent.alive).OrderBy(b => (b.transform.position - echo.transform.position).sqrMagnitude).First();

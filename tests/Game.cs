@@ -37,7 +37,7 @@ static class Game
         return plugin;
     }
 
-    public static UserProfile Profile => GameHost.user.userProfile;
+    public static UserProfile Profile => LocalUserManager.GetFirstLocalUser().userProfile;
 
     /// A fresh scene and run with the Echo; the spawn intro is played out.
     public static Run NewRun(int skin = 0, params int[] variants)

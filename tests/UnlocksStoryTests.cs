@@ -14,7 +14,7 @@ public class UnlocksStoryTests
     static void WithProfile(Action<UserProfile> act)
     {
         Game.Load();
-        var u = GameHost.user; var old = u.userProfile;
+        var u = LocalUserManager.GetFirstLocalUser(); var old = u.userProfile;
         AchievementManager.UninstallAll(); u.userProfile = new UserProfile(); AchievementManager.Install(u);
         try { act(u.userProfile); }
         finally { AchievementManager.UninstallAll(); u.userProfile = old; AchievementManager.Install(u); }

@@ -109,7 +109,7 @@ public class WurmSkinsTests
         p.AddAchievement(Unlocks.AchCharacter, true);
         p.achievements.Remove(Unlocks.AchMastery);
         p.unlockables.Remove(Unlocks.Mastery.cachedName);
-        AchievementManager.Install(GameHost.user);
+        AchievementManager.Install(LocalUserManager.GetFirstLocalUser());
 
         var run = Game.NewRun(1);
         Assert.Equal(0u, run.player.skinIndex);

@@ -26,6 +26,9 @@ namespace RoR2
         static readonly string[] bodies = { B + "Brother/BrotherBody.prefab", B + "Brother/BrotherHurtBody.prefab",
             "RoR2/DLC2/FalseSonBoss/FalseSonBossBody.prefab", "RoR2/DLC2/FalseSonBoss/FalseSonBossBodyBrokenLunarShard.prefab", B + "Lemurian/LemurianBody.prefab" };
 
+        /// The game's masters the catalogue knows: the plain monster's.
+        static readonly string[] masters = { B + "Lemurian/LemurianMaster.prefab" };
+
         static IEnumerable<(string key, Func<UnityEngine.Object> make)> Addresses()
         {
             yield return (bodies[0], () => Monster("BrotherBody", "BROTHER", 1.2f, 4f, 1000f, 16f, Lunar, typeof(BrotherSpeechDriver)));
@@ -33,6 +36,7 @@ namespace RoR2
             yield return (bodies[2], () => Monster("FalseSonBossBody", "FALSESONBOSS", 1.5f, 5f, 1200f, 18f, Gold, typeof(FalseSonBossSpeechDriver)));
             yield return (bodies[3], () => Monster("FalseSonBossBodyBrokenLunarShard", "FALSESONBOSS", 1.5f, 5f, 1600f, 18f, Gold, typeof(FalseSonBossSpeechDriver)));
             yield return (bodies[4], () => Monster("LemurianBody", "LEMURIAN", 1f, 2.5f, 80f, 12f, new Color(0.9f, 0.5f, 0.3f)));
+            yield return (masters[0], () => Master("LemurianMaster", Get<GameObject>(bodies[4])));
             yield return (D + "ProvBody.prefab", ProvBody);
             yield return (D + "ProvFinalBody.prefab", ProvFinalBody);
             yield return (D + "ReaperBossAssailSlashMalachiteProjectile.prefab", () => Slash("ReaperBossAssailSlashMalachite", Malachite));
@@ -77,6 +81,12 @@ namespace RoR2
         {
             Register();
             return bodies.Select(k => (GameObject)AssetStore.Get(k)).ToList();
+        }
+
+        internal static IEnumerable<GameObject> GameMasters()
+        {
+            Register();
+            return masters.Select(k => (GameObject)AssetStore.Get(k)).ToList();
         }
 
         // ---- builders ----
@@ -233,13 +243,18 @@ namespace RoR2
             b.isChampion = true; b.hullClassification = HullClassification.Golem;
             return g;
         }
+        static GameObject Master(string name, GameObject body)
+        {
+            var master = Prefab(name, typeof(NetworkIdentity), typeof(CharacterMaster));
+            master.GetComponent<CharacterMaster>().bodyPrefab = body;
+            return master;
+        }
         /// A summon card: a master prefab spawning a small clone body.
         static CharacterSpawnCard Card(string name)
         {
             var body = Monster(name + "Body", "PROVIDENCE_SHADOWCLONE", 0.8f, 4f, 600f, 12f, Malachite);
             body.AddComponent<DeathRewards>();
-            var master = Prefab(name + "Master", typeof(NetworkIdentity), typeof(CharacterMaster));
-            master.GetComponent<CharacterMaster>().bodyPrefab = body;
+            var master = Master(name + "Master", body);
             var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
             card.name = "csc" + name; card.prefab = master;
             return card;

@@ -154,9 +154,36 @@ namespace RoR2
         public bool isBoss;
         internal CharacterBody body;
         public CharacterBody GetBody() => body;
+        /// Spawns the master's body from its prefab, its feet at pos, on the master's team.
+        public CharacterBody SpawnBody(Vector3 pos, Quaternion rot)
+        {
+            var go = Instantiate(bodyPrefab, pos, rot);
+            body = go.GetComponent<CharacterBody>();
+            go.transform.position += pos - body.footPosition;   // stands on the spawn point
+            body.master = this;
+            (go.GetComponent<TeamComponent>() ?? go.AddComponent<TeamComponent>()).teamIndex = teamIndex;
+            return body;
+        }
         public static readonly List<CharacterMaster> readOnlyInstancesList = new List<CharacterMaster>();
         void Awake() => readOnlyInstancesList.Add(this);
         void OnDestroy() => readOnlyInstancesList.Remove(this);
+    }
+
+    /// Spawns a master from its prefab, with its body at position.
+    public class MasterSummon
+    {
+        public GameObject masterPrefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public TeamIndex? teamIndexOverride;
+        public bool ignoreTeamMemberLimit;
+        public CharacterMaster Perform()
+        {
+            var master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            if (teamIndexOverride.HasValue) master.teamIndex = teamIndexOverride.Value;
+            master.SpawnBody(position, rotation);
+            return master;
+        }
     }
 
     public class CharacterBody : NetworkBehaviour

@@ -10,7 +10,6 @@ namespace RoR2
 {
     public static class GameHost
     {
-        public static LocalUser user;
         public static event Action<string> onMessage;
         internal static void Say(string m) { onMessage?.Invoke(m); Debug.Log(m); }
 
@@ -18,9 +17,9 @@ namespace RoR2
         public static LocalUser Boot()
         {
             Catalogs.Init();
-            user = new LocalUser();
-            LocalUser.readOnlyLocalUsersList.Clear();
-            LocalUser.readOnlyLocalUsersList.Add(user);
+            var user = new LocalUser();
+            LocalUserManager.readOnlyLocalUsersList.Clear();
+            LocalUserManager.readOnlyLocalUsersList.Add(user);
             AchievementManager.Install(user);
             return user;
         }
@@ -38,7 +37,8 @@ namespace RoR2
             var run = new GameObject("Run").AddComponent<Run>();
             run.selectedDifficulty = difficulty;
             if (survivorName == null) return run;
-            var profile = GameHost.user?.userProfile ?? new UserProfile();
+            var user = LocalUserManager.GetFirstLocalUser();
+            var profile = user?.userProfile ?? new UserProfile();
             bool Open(UnlockableDef u, string what) { if (profile.HasUnlockable(u)) return true; GameHost.Say(what + " is locked"); return false; }
             var sd = SurvivorCatalog.FindSurvivorDef(survivorName);
             if (!sd) { GameHost.Say($"survivor {survivorName} is missing"); return run; }
@@ -46,44 +46,29 @@ namespace RoR2
             var master = new GameObject(survivorName + "Master").AddComponent<CharacterMaster>();
             master.bodyPrefab = sd.bodyPrefab; master.teamIndex = TeamIndex.Player;
             var nu = master.gameObject.AddComponent<NetworkUser>();
-            nu.master = master; nu.localUser = GameHost.user;
-            if (GameHost.user != null) GameHost.user.currentNetworkUser = nu;
+            nu.master = master; nu.localUser = user;
+            if (user != null) user.currentNetworkUser = nu;
             run.users.Add(nu);
 
-            var body = Spawn(sd.bodyPrefab, Vector3.zero, Quaternion.identity, master, b =>
+            // the choices are set before the body's Start
+            var body = master.SpawnBody(Vector3.zero, Quaternion.identity);
+            body.isPlayerControlled = true;
+            var msc = ModelSkin(body);
+            if (msc && skin > 0 && skin < msc.skins.Length && Open(msc.skins[skin].unlockableDef, "skin " + msc.skins[skin].name)) body.skinIndex = (uint)skin;
+            var slots = body.GetComponent<SkillLocator>();
+            var gs = new[] { slots.primary, slots.secondary, slots.utility, slots.special };
+            for (int i = 0; i < gs.Length && variants != null && i < variants.Length; i++)
             {
-                b.isPlayerControlled = true;
-                var msc = ModelSkin(b);
-                if (msc && skin > 0 && skin < msc.skins.Length && Open(msc.skins[skin].unlockableDef, "skin " + msc.skins[skin].name)) b.skinIndex = (uint)skin;
-                var slots = b.GetComponent<SkillLocator>();
-                var gs = new[] { slots.primary, slots.secondary, slots.utility, slots.special };
-                for (int i = 0; i < gs.Length && variants != null && i < variants.Length; i++)
-                {
-                    if (!gs[i] || !gs[i].skillFamily || variants[i] <= 0 || variants[i] >= gs[i].skillFamily.variants.Length) continue;
-                    var v = gs[i].skillFamily.variants[variants[i]];
-                    if (Open(v.unlockableDef, "skill " + v.skillDef.skillName)) gs[i].SetBaseSkill(v.skillDef);
-                }
-            });
+                if (!gs[i] || !gs[i].skillFamily || variants[i] <= 0 || variants[i] >= gs[i].skillFamily.variants.Length) continue;
+                var v = gs[i].skillFamily.variants[variants[i]];
+                if (Open(v.unlockableDef, "skill " + v.skillDef.skillName)) gs[i].SetBaseSkill(v.skillDef);
+            }
             run.player = body;
             AchievementManager.BodyChanged();
             return run;
         }
 
         static ModelSkinController ModelSkin(CharacterBody b) => b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
-
-        /// Spawns a body from its prefab for a master, its feet at pos; setup runs before the body's Start.
-        internal static CharacterBody Spawn(GameObject prefab, Vector3 pos, Quaternion rot, CharacterMaster master, Action<CharacterBody> setup)
-        {
-            var go = Instantiate(prefab, pos, rot);
-            var body = go.GetComponent<CharacterBody>();
-            go.transform.position += pos - body.footPosition;   // stands on the spawn point
-            body.master = master;
-            if (master) master.body = body;
-            var team = go.GetComponent<TeamComponent>() ?? go.AddComponent<TeamComponent>();
-            team.teamIndex = master ? master.teamIndex : TeamIndex.Monster;
-            setup?.Invoke(body);
-            return body;
-        }
 
         /// Spawns a game body by its catalogue name on the monster team.
         public CharacterBody SpawnMonster(string bodyName, Vector3 pos, bool boss = false)
@@ -93,7 +78,9 @@ namespace RoR2
             var master = new GameObject(bodyName + "Master").AddComponent<CharacterMaster>();
             master.bodyPrefab = prefab; master.teamIndex = TeamIndex.Monster; master.isBoss = boss;
             var face = new Vector3(-pos.x, 0f, -pos.z);   // towards the origin, where the player starts
-            return Spawn(prefab, pos, Quaternion.LookRotation(face.sqrMagnitude > 0.01f ? face : Vector3.forward), master, b => b.isBoss = boss);
+            var body = master.SpawnBody(pos, Quaternion.LookRotation(face.sqrMagnitude > 0.01f ? face : Vector3.forward));
+            body.isBoss = boss;
+            return body;
         }
     }
 }

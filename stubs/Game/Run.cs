@@ -44,6 +44,12 @@ namespace RoR2
         public static GameObject GetBodyPrefab(BodyIndex i) => i >= 0 && (int)i < bodies.Count ? bodies[(int)i] : null;
         public static GameObject FindBodyPrefab(string name) => bodies.FirstOrDefault(b => b && b.name == name);
     }
+    public static class MasterCatalog
+    {
+        static readonly List<GameObject> masters = new List<GameObject>();
+        internal static void Init(IEnumerable<GameObject> all) { masters.Clear(); masters.AddRange(all); }
+        public static GameObject FindMasterPrefab(string name) => masters.FirstOrDefault(m => m && m.name == name);
+    }
     public static class BuffCatalog
     {
         static readonly List<BuffDef> defs = new List<BuffDef>();
@@ -83,6 +89,7 @@ namespace RoR2
         public static void Init()
         {
             BodyCatalog.Init(Assets.GameBodies().Concat(ContentManager.bodyPrefabs));
+            MasterCatalog.Init(Assets.GameMasters().Concat(ContentManager.masterPrefabs));
             BuffCatalog.Init(RoR2Content.Buffs.All.Concat(ContentManager.buffDefs));
             EffectCatalog.Init(ContentManager.effectPrefabs);
             SurvivorCatalog.Init(ContentManager.survivorDefs);
@@ -146,8 +153,12 @@ namespace RoR2
     {
         public UserProfile userProfile = new UserProfile();
         public NetworkUser currentNetworkUser;
-        public static readonly List<LocalUser> readOnlyLocalUsersList = new List<LocalUser>();
         public CharacterBody cachedBody => currentNetworkUser ? currentNetworkUser.GetCurrentBody() : null;
+    }
+    public static class LocalUserManager
+    {
+        public static readonly List<LocalUser> readOnlyLocalUsersList = new List<LocalUser>();
+        public static LocalUser GetFirstLocalUser() => readOnlyLocalUsersList.FirstOrDefault();
     }
     public class UserProfile
     {
