@@ -73,6 +73,15 @@ namespace EchoProvidencePlayable
     /// </summary>
     public class WurmGlaive : MonoBehaviour
     {
+        CharacterBody owner, target;
+        bool authority, crit;
+        TeamIndex team;
+        WurmVisual w;
+        OverlapAttack pass;
+        Vector3 from, to, pos;
+        float t;
+        readonly HashSet<CharacterBody> hit = new();
+
         internal static void Create(CharacterBody owner, CharacterBody target, bool authority)
         {
             var g = new GameObject("EchoWurmGlaive").AddComponent<WurmGlaive>();
@@ -153,14 +162,5 @@ namespace EchoProvidencePlayable
             if (w) { w.speed = EchoProvidencePlugin.cGlaiveSpeed.Value; w.dieAfter = w.PathLength; }
             Destroy(gameObject);
         }
-
-        CharacterBody owner, target;
-        bool authority, crit;
-        TeamIndex team;
-        WurmVisual w;
-        OverlapAttack pass;
-        Vector3 from, to, pos;
-        float t;
-        readonly HashSet<CharacterBody> hit = new();
     }
 }

@@ -116,7 +116,7 @@ namespace EchoProvidencePlayable
         {
             if (!prefab) return;
             if (prefab.GetComponent<EffectComponent>())
-                EffectManager.SpawnEffect(prefab, new EffectData { origin = position, rotation = rotation }, true);
+                EffectManager.SpawnEffect(prefab, new EffectData { origin = position, rotation = rotation }, false);
             else Object.Destroy(Object.Instantiate(prefab, position, rotation), 5f);
         }
 
