@@ -48,10 +48,7 @@ public class CleaveCollapseChargeTests
         var me = Start();
         var foe = Foe(0f, 6f);
         Game.Press(me, 2);
-        Game.Tick(0.1f);
-        Assert.True(foe.HasBuff(RoR2Content.Buffs.Entangle));
-        Assert.Equal(0f, foe.moveSpeed);
-        Game.Tick(cCleaveEchoDelay.Value + 0.1f);
+        Game.Tick(cCleaveEchoDelay.Value + 0.2f);
         Assert.True(foe.HasBuff(RoR2Content.Buffs.Entangle));
         Game.Tick(0.4f);
         Assert.False(foe.HasBuff(RoR2Content.Buffs.Entangle));

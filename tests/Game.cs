@@ -1,6 +1,7 @@
 // Joins the plug-in to the game as the loader and the game do, once per test process, and drives runs.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -35,6 +36,19 @@ static class Game
         GlobalEventManager.onServerDamageDealt += Hits.Add;
         GlobalEventManager.onCharacterDeathGlobal += Kills.Add;
         return plugin;
+    }
+
+    /// Starts the example as the README does, in a fresh folder (a new config file and profile).
+    public static (int exit, List<string> lines, string dir) Example(params string[] args)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "echo-example-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
+        foreach (var a in args.Prepend(Path.Combine(AppContext.BaseDirectory, "Example.dll"))) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi);
+        var lines = p.StandardOutput.ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        p.WaitForExit();
+        return (p.ExitCode, lines, dir);
     }
 
     public static UserProfile Profile => LocalUserManager.GetFirstLocalUser().userProfile;

@@ -80,13 +80,11 @@ public class UnlocksStoryTests
     [Fact]
     public void UnlockAll_lifts_every_lock()
     {
-        Game.Load();
-        var glaive = SurvivorCatalog.FindSurvivorDef("EchoProvidence").bodyPrefab.GetComponent<SkillLocator>().secondary.skillFamily.variants[1].skillDef;
-        Assert.Same(Unlocks.Glaive, Unlocks.For(glaive));
-        Assert.Same(Unlocks.Character, SurvivorCatalog.FindSurvivorDef("EchoProvidence").unlockableDef);
-        EchoProvidencePlugin.cUnlockAll.Value = true;
-        try { Assert.False(Unlocks.Enabled); Assert.Null(Unlocks.For(glaive)); }
-        finally { EchoProvidencePlugin.cUnlockAll.Value = false; }
+        // a new profile: nothing earned, yet the run gets the survivor, skin 2 and Wurm Glaive
+        var (exit, lines, _) = Game.Example("--unlock-all", "--skin", "2", "--secondary", "1");
+        Assert.Equal(0, exit);
+        Assert.Equal("[run] Echo of Providence skin 2, skills: Blade of the Bulwark, Wurm Glaive, Ghastly Cleave, Collapse", lines.Single(l => l.StartsWith("[run]")));
+        Assert.DoesNotContain(lines, l => l.StartsWith("[unlock]"));
     }
 
     [Fact]

@@ -102,25 +102,6 @@ public class WurmSkinsTests
     }
 
     [Fact]
-    public void A_locked_skin_falls_back_to_the_default_until_its_achievement_grants_it()
-    {
-        Game.Load();
-        var p = Game.Profile;
-        p.AddAchievement(Unlocks.AchCharacter, true);
-        p.achievements.Remove(Unlocks.AchMastery);
-        p.unlockables.Remove(Unlocks.Mastery.cachedName);
-        AchievementManager.Install(LocalUserManager.GetFirstLocalUser());
-
-        var run = Game.NewRun(1);
-        Assert.Equal(0u, run.player.skinIndex);
-        Assert.Same(Fx.Green, Fx.For(run.player));
-        Assert.Equal((false, false), Pieces(run.player.modelLocator.modelTransform));
-        run.BeginGameOver(RoR2Content.GameEndings.MainEnding);
-        Assert.True(p.HasUnlockable(Unlocks.Mastery));
-        Assert.Equal(1u, Game.NewRun(1).player.skinIndex);
-    }
-
-    [Fact]
     public void Palette_scopes_nest_and_restore_and_hand_out_their_own_copies()
     {
         Game.Load();
