@@ -24,7 +24,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public string DependencyGUID; public DependencyFlags Flags;
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
     }
@@ -85,7 +85,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32, All = 63 }
     public class LogEventArgs : EventArgs
     {
         public LogLevel Level; public object Data; public ManualLogSource Source;
@@ -169,13 +169,6 @@ namespace BepInEx.Configuration
             ConfigFilePath = path;
             Reload();
             if (saveOnInit) Save();
-        }
-        public IEnumerable<ConfigDefinition> Keys => entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition d] => entries[d];
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> e)
-        {
-            e = entries.TryGetValue(new ConfigDefinition(section, key), out var b) ? b as ConfigEntry<T> : null;
-            return e != null;
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)

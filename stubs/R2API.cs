@@ -47,7 +47,6 @@ namespace R2API
     public static class LanguageAPI
     {
         public static void Add(string token, string text) => Language.customTokens[token] = text;
-        public static void Add(string token, string text, string language) => Add(token, text);
     }
 
     public static class PrefabAPI
@@ -68,7 +67,6 @@ namespace R2API
         public enum ModdedDamageType { }
         static int reserved;
         public static ModdedDamageType ReserveDamageType() => (ModdedDamageType)(++reserved);
-        public static void AddModdedDamageType(this DamageInfo d, ModdedDamageType t) => d.moddedDamageTypes.Add((int)t);
         public static void AddModdedDamageType(this BlastAttack a, ModdedDamageType t) => a.moddedDamageTypes.Add((int)t);
         public static void AddModdedDamageType(this OverlapAttack a, ModdedDamageType t) => a.moddedDamageTypes.Add((int)t);
         public static bool HasModdedDamageType(this DamageInfo d, ModdedDamageType t) => d.moddedDamageTypes.Contains((int)t);
@@ -78,7 +76,7 @@ namespace R2API
 namespace R2API.Networking
 {
     using R2API.Networking.Interfaces;
-    public enum NetworkDestination : byte { Clients = 1, Server = 2 }
+    public enum NetworkDestination : byte { Clients = 1 }
     public static class NetworkingAPI
     {
         static readonly HashSet<Type> registered = new HashSet<Type>();

@@ -13,15 +13,15 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2 }
     public enum BodyIndex { None = -1 }
     public enum BuffIndex { None = -1 }
     public enum HullClassification { Human, Golem, BeetleQueen }
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, NeverHit }
-    public enum DamageColorIndex : byte { Default, Heal, Item, Bleed, WeakPoint }
-    [Flags] public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, Silent = 64, BypassOneShotProtection = 128 }
+    public enum AttackerFiltering { AlwaysHit, NeverHitSelf }
+    public enum DamageColorIndex : byte { Default }
+    [Flags] public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2 }
     [Flags] public enum DamageTypeExtended : uint { Generic = 0 }
-    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16 }
+    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
     [Serializable]
     public struct DamageTypeCombo
@@ -31,7 +31,6 @@ namespace RoR2
         public DamageSource damageSource;
         public DamageTypeCombo(DamageType t, DamageTypeExtended e, DamageSource s) { damageType = t; damageTypeExtended = e; damageSource = s; }
         public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-        public static DamageTypeCombo Generic => default;
         public override string ToString() => $"{damageType}/{damageSource}";
     }
 
@@ -191,9 +190,7 @@ namespace RoR2
         [Flags]
         public enum BodyFlags : uint
         {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, IsSprintImmune = 16,
-            ResistantToAOE = 32, SprintAnyDirection = 64, Ungrabbable = 128, ImmuneToExecutes = 256, Void = 1024,
-            OverheatImmune = 4096, IgnoreItemUpdates = 8192,
+            IgnoreFallDamage = 1, ResistantToAOE = 32, Ungrabbable = 128, ImmuneToExecutes = 256,
         }
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = new ReadOnlyCollection<CharacterBody>(instances);
@@ -233,7 +230,6 @@ namespace RoR2
         public float maxShield => baseMaxShield + levelMaxShield * (level - 1f);
         public bool isSprinting { get; set; }
         public bool hasEffectiveAuthority => true;
-        public bool hasAuthority => true;
         public TeamIndex teamIndex => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
 
         public HealthComponent healthComponent { get; private set; }
@@ -244,7 +240,7 @@ namespace RoR2
         public ModelLocator modelLocator { get; private set; }
         public TeamComponent teamComponent { get; private set; }
         public Rigidbody rigidbody { get; private set; }
-        public new NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
+        public NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
         public Transform coreTransform => overrideCoreTransform ? overrideCoreTransform : transform;
         public Vector3 corePosition => coreTransform.position;
         public Vector3 footPosition
@@ -274,9 +270,7 @@ namespace RoR2
         }
         public void AddBuff(BuffDef d) { if (d) AddBuff(d.buffIndex); }
         public void RemoveBuff(BuffIndex i) => SetBuffCount(i, GetBuffCount(i) - 1);
-        public void RemoveBuff(BuffDef d) { if (d) RemoveBuff(d.buffIndex); }
         public void AddTimedBuff(BuffDef d, float secs) { if (!d) return; AddBuff(d.buffIndex); timed.Add((d.buffIndex, Time.time + secs)); }
-        public void AddTimedBuff(BuffIndex i, float secs) => AddTimedBuff(BuffCatalog.GetBuffDef(i), secs);
         public bool RollCrit() => Util.CheckRoll(crit);
 
         void Awake()

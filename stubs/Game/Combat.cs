@@ -21,11 +21,9 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, transparentFX = new LayerIndex { intVal = 1 },
-            ignoreRaycast = new LayerIndex { intVal = 2 }, ragdoll = new LayerIndex { intVal = 8 }, noCollision = new LayerIndex { intVal = 10 },
-            world = new LayerIndex { intVal = Physics.WorldLayer }, entityPrecise = new LayerIndex { intVal = 22 }, debris = new LayerIndex { intVal = 13 },
-            projectile = new LayerIndex { intVal = 14 }, playerBody = new LayerIndex { intVal = 15 }, enemyBody = new LayerIndex { intVal = 16 },
-            fakeActor = new LayerIndex { intVal = 19 }, pickups = new LayerIndex { intVal = 20 };
+        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, world = new LayerIndex { intVal = Physics.WorldLayer },
+            entityPrecise = new LayerIndex { intVal = 22 }, playerBody = new LayerIndex { intVal = 15 }, enemyBody = new LayerIndex { intVal = 16 },
+            fakeActor = new LayerIndex { intVal = 19 };
         public static LayerIndex GetAppropriateFakeLayerForTeam(TeamIndex t) => fakeActor;
         public static class CommonMasks
         {
@@ -44,9 +42,7 @@ namespace RoR2
             soundLog.Add((++nextSound, name, go));
             return nextSound;
         }
-        public static uint PlaySound(string name, GameObject go, string rtpc, float v) => PlaySound(name, go);
         public static Quaternion QuaternionSafeLookRotation(Vector3 f) => f.sqrMagnitude > 1e-9f ? Quaternion.LookRotation(f) : Quaternion.identity;
-        public static Quaternion QuaternionSafeLookRotation(Vector3 f, Vector3 up) => f.sqrMagnitude > 1e-9f ? Quaternion.LookRotation(f, up) : Quaternion.identity;
         public static GameObject FindNetworkObject(NetworkInstanceId id) => NetworkIdentity.Find(id);
         public static bool CheckRoll(float percent, float luck = 0f, CharacterMaster m = null) => UnityEngine.Random.value * 100f < percent;
     }
@@ -73,8 +69,8 @@ namespace RoR2
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
-        public enum LoSType { None, NearestHit }
+        public enum FalloffModel { None, Linear }
+        public enum LoSType { None }
         public struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition, hitNormal; public float distanceSqr; }
         public struct Result { public int hitCount; public HitPoint[] hitPoints; }
         public GameObject attacker, inflictor;
@@ -173,13 +169,10 @@ namespace RoR2
     public enum EffectIndex { Invalid = -1 }
     public class EffectData
     {
-        public Vector3 origin, start;
+        public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
-        public GameObject rootObject;
         public EffectData() { }
-        public EffectData(Vector3 origin) { this.origin = origin; }
     }
     public class EffectComponent : MonoBehaviour
     {
@@ -204,11 +197,10 @@ namespace RoR2
             if (!go.GetComponent<DestroyOnTimer>()) UnityEngine.Object.Destroy(go, 2f);
             spawned.Add((prefab.name, data.origin));
         }
-        public static void SpawnEffect(EffectIndex i, EffectData data, bool transmit) => SpawnEffect(EffectCatalog.GetEffectDef(i)?.prefab, data, transmit);
         public static void SimpleImpactEffect(GameObject prefab, Vector3 pos, Vector3 normal, bool transmit) => SpawnEffect(prefab, new EffectData { origin = pos, rotation = Util.QuaternionSafeLookRotation(normal) }, transmit);
     }
 
-    [Serializable] public struct Wave { public float amplitude, frequency, cycleOffset; public float Evaluate(float t) => Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset)) * amplitude; }
+    [Serializable] public struct Wave { public float amplitude, frequency, cycleOffset; }
     public class ShakeEmitter : MonoBehaviour
     {
         public Wave wave;
@@ -303,7 +295,6 @@ namespace RoR2.Projectile
         public UnityEngine.AddressableAssets.AssetReferenceT<GameObject> ghostPrefabAddress = new UnityEngine.AddressableAssets.AssetReferenceT<GameObject>("");
         public GameObject owner;
         public TeamIndex teamIndex = TeamIndex.None;
-        public float procCoefficient = 1f;
         public ProjectileGhostController ghost { get; private set; }
         void Start()
         {
@@ -342,7 +333,7 @@ namespace RoR2.Projectile
     }
     public class ProjectileOverlapAttack : MonoBehaviour
     {
-        public float damageCoefficient = 1f, overlapProcCoefficient = 1f, resetInterval = -1f, fireFrequency = 60f;
+        public float damageCoefficient = 1f, overlapProcCoefficient = 1f, resetInterval = -1f;
         public GameObject impactEffect;
         public Vector3 forceVector;
         OverlapAttack attack;

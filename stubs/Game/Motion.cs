@@ -18,8 +18,6 @@ namespace KinematicCharacterController
         [SerializeField] private float CapsuleYOffset = 1f;
         public LayerMask CollidableLayers = -1;
         internal float ungroundUntil;
-        public float Radius => CapsuleRadius;
-        public float Height => CapsuleHeight;
         public void SetPosition(Vector3 p, bool bypassInterpolation = true) => transform.position = p;
         public void SetPositionAndRotation(Vector3 p, Quaternion r, bool bypassInterpolation = true) { transform.position = p; transform.rotation = r; }
         public void ForceUnground(float time = 0.1f) => ungroundUntil = Time.time + time;
@@ -123,7 +121,6 @@ namespace RoR2
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
         public int invisibilityCount;
         internal readonly List<TemporaryOverlayInstance> overlays = new List<TemporaryOverlayInstance>();
-        public bool isVisible => invisibilityCount <= 0;
         void LateUpdate()
         {
             foreach (var ri in baseRendererInfos) if (ri.renderer) ri.renderer.enabled = invisibilityCount <= 0;
@@ -174,7 +171,6 @@ namespace RoR2
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
         public string nameToken;
-        public Sprite icon;
         public UnlockableDef unlockableDef;
         public GameObject rootObject;
         public SkinDef[] baseSkins = Array.Empty<SkinDef>();

@@ -117,7 +117,6 @@ namespace RoR2
     {
         public string cachedName, nameToken;
         public Sprite achievementIcon;
-        public bool hidden;
     }
     public class NetworkSoundEventDef : ScriptableObject { public string eventName; public Audio.NetworkSoundEventIndex index; }
     public class CharacterSpawnCard : ScriptableObject { public GameObject prefab; }
@@ -141,7 +140,7 @@ namespace RoR2
         }
     }
 
-    public enum DifficultyIndex { Easy, Normal, Hard, Eclipse1, Ultima = 99 }
+    public enum DifficultyIndex { Hard, Ultima = 99 }
 
     public class NetworkUser : MonoBehaviour
     {
@@ -323,7 +322,6 @@ namespace RoR2.Achievements
         BaseServerAchievement server;
         bool bodyMet, uninstalled;
         protected virtual BodyIndex LookUpRequiredBodyIndex() => BodyIndex.None;
-        protected bool meetsBodyRequirement => bodyMet;
         public virtual void OnInstall() { CheckBody(); }
         public virtual void OnUninstall() { }
         internal void Uninstall() { if (uninstalled) return; uninstalled = true; SetServerTracked(false); if (bodyMet) { bodyMet = false; OnBodyRequirementBroken(); } OnUninstall(); }
@@ -406,7 +404,7 @@ namespace RoR2.UI
 {
     public class GameEndReportPanelController : MonoBehaviour
     {
-        public struct DisplayData { public RunReport runReport; public int playerIndex; }
+        public struct DisplayData { public RunReport runReport; }
         public DisplayData displayData { get; private set; }
         public TMPro.TextMeshProUGUI finalMessageLabel;
         void Awake() { finalMessageLabel = new GameObject("FinalMessage").AddComponent<TMPro.TextMeshProUGUI>(); finalMessageLabel.transform.SetParent(transform, false); }

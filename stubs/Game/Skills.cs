@@ -13,7 +13,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Death }
 
     [Serializable]
     public struct SerializableEntityStateType
@@ -43,7 +43,6 @@ namespace EntityStates
         protected ModelLocator modelLocator => outer ? outer.GetComponent<ModelLocator>() : null;
         protected HealthComponent healthComponent => outer ? outer.GetComponent<HealthComponent>() : null;
         protected TeamComponent teamComponent => outer ? outer.GetComponent<TeamComponent>() : null;
-        protected Rigidbody rigidbody => outer ? outer.GetComponent<Rigidbody>() : null;
         protected T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -56,7 +55,6 @@ namespace EntityStates
         protected Transform GetModelTransform() { var ml = modelLocator; return ml ? ml.modelTransform : null; }
         protected Animator GetModelAnimator() { var m = GetModelTransform(); return m ? m.GetComponent<Animator>() : null; }
         protected float GetDeltaTime() => Time.fixedDeltaTime;
-        protected void PlayAnimation(string layer, string state) => Anim(layer, state);
         protected void PlayAnimation(string layer, string state, string rateParam, float duration, float t = 0f) { var a = GetModelAnimator(); if (a) a.SetFloat(rateParam, 1f); Anim(layer, state); }
         protected void PlayCrossfade(string layer, string state, float crossfade) => Anim(layer, state);
         protected void PlayCrossfade(string layer, string state, string rateParam, float duration, float crossfade) => PlayAnimation(layer, state, rateParam, duration);
@@ -79,7 +77,6 @@ namespace EntityStates
         protected TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : TeamIndex.Neutral;
         protected void StartAimMode(float duration = 2f, bool snap = false) { var ib = inputBank; if (ib && characterDirection) { var d = ib.aimDirection; d.y = 0; if (d.sqrMagnitude > 1e-4f) characterDirection.forward = d; } }
         protected HitBoxGroup FindHitBoxGroup(string name) { var m = GetModelTransform(); return m ? m.GetComponentsInChildren<HitBoxGroup>(true).FirstOrDefault(g => g.groupName == name) : null; }
-        protected void SmallHop(CharacterMotor m, float v) { if (m) m.velocity = new Vector3(m.velocity.x, Mathf.Max(m.velocity.y, v), m.velocity.z); }
     }
 
     public class BaseSkillState : BaseState

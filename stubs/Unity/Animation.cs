@@ -7,14 +7,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1 }
     public class AnimatorControllerParameter { public string name; public AnimatorControllerParameterType type; public int nameHash => Animator.StringToHash(name); }
     /// The legacy animation component.
     public class Animation : Behaviour { }
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public bool legacy { get; set; }
         /// Poses every skinned bone under go: turned about x by 90 degrees times the sampled fraction of the clip.
         public void SampleAnimation(GameObject go, float time)
         {
@@ -40,7 +39,6 @@ namespace UnityEngine
         readonly Dictionary<int, int> current = new Dictionary<int, int>();
         readonly Dictionary<int, float> weights = new Dictionary<int, float>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public float speed { get; set; } = 1f;
         public static int StringToHash(string s) { unchecked { int h = 23; foreach (var ch in s) h = h * 31 + ch; return h; } }
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layers.Length : 0;
         public string GetLayerName(int i) => runtimeAnimatorController.layers[i];
@@ -51,7 +49,6 @@ namespace UnityEngine
             : Array.Empty<AnimatorControllerParameter>();
         public void SetFloat(string n, float v) => floats[StringToHash(n)] = v;
         public void SetFloat(int id, float v) => floats[id] = v;
-        public void SetFloat(string n, float v, float damp, float dt) => SetFloat(n, v);
         public float GetFloat(string n) => GetFloat(StringToHash(n));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public bool HasState(int layer, int hash) => runtimeAnimatorController && runtimeAnimatorController.states.TryGetValue(layer, out var s) && s.Any(n => StringToHash(n) == hash);
@@ -62,13 +59,12 @@ namespace UnityEngine
         public bool IsInTransition(int layer) => false;
     }
 
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
+    public enum ParticleSystemCurveMode { Constant }
+    public enum ParticleSystemScalingMode { Hierarchy }
+    public enum ParticleSystemSimulationSpace { Local }
+    public enum ParticleSystemRenderMode { Mesh }
+    public enum ParticleSystemRenderSpace { }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -80,34 +76,23 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        internal MinMaxCurve startSize = new MinMaxCurve(1f), startRotationZ, startRotation, startLifetime = new MinMaxCurve(1f), startSpeed = new MinMaxCurve(1f);
+        internal MinMaxCurve startSize = new MinMaxCurve(1f), startRotationZ, startRotation;
         internal MinMaxGradient startColor = new MinMaxGradient(Color.white), lifetimeColor = new MinMaxGradient(Color.white), speedColor = new MinMaxGradient(Color.white), trailColor = new MinMaxGradient(Color.white);
         internal ParticleSystemScalingMode scaling;
         internal ParticleSystemSimulationSpace space;
-        internal bool rot3D, lifetimeOn, speedOn, trailsOn, emissionOn = true, looping = true, playing = true;
-        internal float rateOverDistanceMul = 1f, rateOverTimeMul = 1f, simSpeed = 1f, duration = 1f;
-        internal int maxParticles = 1000;
+        internal bool rot3D, lifetimeOn, speedOn, trailsOn, looping = true;
+        internal float rateOverDistanceMul = 1f, duration = 1f;
 
         public MainModule main => new MainModule { ps = this };
         public EmissionModule emission => new EmissionModule { ps = this };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { ps = this };
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule { ps = this };
         public TrailModule trails => new TrailModule { ps = this };
-        public bool isPlaying => playing;
-        public void Play() => playing = true;
-        public void Play(bool withChildren) => playing = true;
-        public void Stop() => playing = false;
-        public void Stop(bool withChildren) => playing = false;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior b) => playing = false;
-        public void Clear() { }
-        public void Clear(bool withChildren) { }
 
         public struct MainModule
         {
             internal ParticleSystem ps;
             public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
             public ParticleSystemScalingMode scalingMode { get => ps.scaling; set => ps.scaling = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.space; set => ps.space = value; }
@@ -116,12 +101,10 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => ps.startRotation; set => ps.startRotation = value; }
             public bool loop { get => ps.looping; set => ps.looping = value; }
             public float duration { get => ps.duration; set => ps.duration = value; }
-            public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
         public struct EmissionModule
         {
             internal ParticleSystem ps;
-            public bool enabled { get => ps.emissionOn; set => ps.emissionOn = value; }
             public float rateOverDistanceMultiplier { get => ps.rateOverDistanceMul; set => ps.rateOverDistanceMul = value; }
         }
         public struct ColorOverLifetimeModule
@@ -148,7 +131,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float c) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = c; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
         }

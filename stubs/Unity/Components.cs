@@ -11,14 +11,11 @@ namespace UnityEngine
     {
         public static Action<string> sink = Console.WriteLine;
         public static void Log(object o) => sink?.Invoke("[Unity] " + o);
-        public static void LogWarning(object o) => sink?.Invoke("[Unity:Warning] " + o);
-        public static void LogError(object o) => sink?.Invoke("[Unity:Error] " + o);
         public static void LogException(Exception e) => sink?.Invoke("[Unity:Exception] " + e);
     }
 
     public static class Application
     {
-        public static bool isPlaying => true;
         public static bool quitting { get; private set; }
         public static event Action onQuit;
         public static void Quit() { quitting = true; onQuit?.Invoke(); }
@@ -41,7 +38,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         /// The shader's properties (name and type), as the placeholder materials declare them.
         public readonly List<(string name, Rendering.ShaderPropertyType type)> properties = new List<(string, Rendering.ShaderPropertyType)>();
-        public static Shader Find(string name) => new Shader { name = name };
         public string GetPropertyName(int i) => properties[i].name;
         public Rendering.ShaderPropertyType GetPropertyType(int i) => properties[i].type;
         public static int PropertyToID(string n) { if (!ids.TryGetValue(n, out var i)) ids[n] = i = ids.Count + 1; return i; }
@@ -56,7 +52,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Material(Shader s) { shader = s; name = s ? s.name : ""; }
         public Material(Material m) { shader = m.shader; name = m.name; foreach (var kv in m.props) props[kv.Key] = kv.Value; keywords = new HashSet<string>(m.keywords); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string n) => props.ContainsKey(n);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id) ?? "");
         public void SetColor(string n, Color c) => props[n] = c;
@@ -64,13 +59,9 @@ namespace UnityEngine
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public Color GetColor(int id) => GetColor(Shader.NameOf(id) ?? "");
         public void SetFloat(string n, float f) => props[n] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id) ?? "");
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id) ?? "");
         public void DisableKeyword(string k) => keywords.Remove(k);
     }
 
@@ -81,16 +72,14 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
     }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { Alpha8 = 1, ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp }
+    public enum FilterMode { }
+    public enum TextureFormat { RGBA32 = 4 }
     public class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int w, int h) : this(w, h, TextureFormat.RGBA32, false) { }
         public Texture2D(int w, int h, TextureFormat f, bool mips) { width = w; height = h; pixels = new Color[w * h]; }
-        public Texture2D(int w, int h, TextureFormat f, bool mips, bool linear) : this(w, h, f, mips) { }
-        public bool isReadable => true;
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public Color[] GetPixels() => (Color[])pixels.Clone();
@@ -100,8 +89,6 @@ namespace UnityEngine
             if (RenderTexture.active && RenderTexture.active.source is Texture2D t)
                 for (int j = 0; j < (int)r.height; j++) for (int i = 0; i < (int)r.width; i++) SetPixel(x + i, y + j, t.GetPixel((int)r.x + i, (int)r.y + j));
         }
-        public void Apply() { }
-        public void Apply(bool mips) { }
         public void Apply(bool mips, bool noLonger) { }
     }
     public class RenderTexture : Texture
@@ -109,12 +96,11 @@ namespace UnityEngine
         public RenderTexture(int w, int h, int depth) { width = w; height = h; }
         public static RenderTexture active { get; set; }
         internal Texture source;
-        public static RenderTexture GetTemporary(int w, int h, int d = 0) => new RenderTexture(w, h, d);
         public static RenderTexture GetTemporary(int w, int h, int d, RenderTextureFormat f, RenderTextureReadWrite rw) => new RenderTexture(w, h, d);
         public static void ReleaseTemporary(RenderTexture t) { }
     }
-    public enum RenderTextureFormat { ARGB32, Default }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { Linear }
     public static class Graphics
     {
         /// Copies a texture into a render texture, so ReadPixels can read it back.
@@ -130,7 +116,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new Sprite { texture = t, rect = r, name = t ? t.name : "" };
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float ppu) => Create(t, r, pivot);
     }
 
     public class Mesh : Object
@@ -140,11 +125,8 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
-        public bool isReadable => true;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
         public void SetTriangles(List<int> t, int sub) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int sub) => triangles = t;
         public void RecalculateNormals() => normals = vertices.Select(v => v.normalized).ToArray();
         public void RecalculateBounds()
         {
@@ -153,13 +135,11 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void Clear() { vertices = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public abstract class Renderer : Component
@@ -167,20 +147,12 @@ namespace UnityEngine
         Material[] mats = new Material[1];
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public virtual Bounds bounds => new Bounds(transform.position, lossySize);
         Vector3 lossySize { get { var s = transform.lossyScale; return new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); } }
-    }
-    public class MaterialPropertyBlock
-    {
-        public void SetColor(string n, Color c) { }
-        public void SetFloat(string n, float f) { }
-        public void Clear() { }
     }
     public class MeshRenderer : Renderer { }
     public class SpriteRenderer : Renderer
@@ -194,7 +166,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public void BakeMesh(Mesh m) => BakeMesh(m, false);
         public void BakeMesh(Mesh m, bool useScale)
         {
             var src = sharedMesh;
@@ -208,39 +179,25 @@ namespace UnityEngine
         public int positionCount { get => pts.Length; set => Array.Resize(ref pts, Math.Max(0, value)); }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public int numCapVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
         public void SetPosition(int i, Vector3 p) => pts[i] = p;
     }
-    public enum LineTextureMode { Stretch, Tile }
-    public enum LineAlignment { View, TransformZ }
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public Gradient colorGradient { get; set; } = new Gradient();
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public int numCapVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public void Clear() { }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightShadows { None }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -255,17 +212,13 @@ namespace UnityEngine
     {
         public float time, value, inTangent, outTangent;
         public Keyframe(float t, float v) { time = t; value = v; inTangent = outTangent = 0; }
-        public Keyframe(float t, float v, float i, float o) { time = t; value = v; inTangent = i; outTangent = o; }
     }
     [Serializable]
     public class AnimationCurve
     {
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? Array.Empty<Keyframe>(); }
-        public int length => keys.Length;
-        public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1)) { ease = true };
-        public static AnimationCurve Constant(float t0, float t1, float v) => Linear(t0, v, t1, v);
         bool ease;
         public float Evaluate(float t)
         {
@@ -284,7 +237,7 @@ namespace UnityEngine
     }
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
     public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
-    public enum GradientMode { Blend, Fixed }
+    public enum GradientMode { }
     [Serializable]
     public class Gradient
     {
@@ -325,7 +278,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(ClosestPoint(transform.position), Vector3.one * 2f * WorldRadius);
         internal virtual float WorldRadius => 0.5f * Mathf.Abs(transform.lossyScale.x);
         internal virtual Vector3 Center => transform.position;
         public virtual Vector3 ClosestPoint(Vector3 p) { var d = p - Center; var r = WorldRadius; return d.magnitude <= r ? p : Center + d.normalized * r; }
@@ -353,7 +305,6 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public Vector3 center { get; set; }
-        public int direction { get; set; } = 1;
         internal override float WorldRadius => radius * Mathf.Abs(transform.lossyScale.x);
         internal override Vector3 Center => transform.TransformPoint(center);
         public override Vector3 ClosestPoint(Vector3 p)
@@ -368,10 +319,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public bool useGravity { get; set; } = true;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     /// Queries against the scene's enabled colliders on the layers asked for. The ground is the
@@ -381,21 +328,13 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0, -30f, 0);
         public static float groundHeight = 0f;
         public const int WorldLayer = 11;
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
 
         public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q) => SphereCast(o, 0f, d, out hit, max, mask, q);
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max, int mask) => Raycast(o, d, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max) => Raycast(o, d, out hit, max, DefaultRaycastLayers);
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit) => Raycast(o, d, out hit, float.PositiveInfinity);
-        public static bool Raycast(Vector3 o, Vector3 d, float max, int mask) => Raycast(o, d, out _, max, mask);
         public static bool Raycast(Ray r, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(r.origin, r.direction, out hit, max, mask, q);
-        public static bool Raycast(Ray r, out RaycastHit hit, float max) => Raycast(r.origin, r.direction, out hit, max);
         public static bool Linecast(Vector3 a, Vector3 b, int mask, QueryTriggerInteraction q) => Raycast(a, b - a, out _, (b - a).magnitude, mask, q);
         public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(a, b - a, out hit, (b - a).magnitude, mask, q);
-        public static bool Linecast(Vector3 a, Vector3 b, int mask) => Linecast(a, b, mask, QueryTriggerInteraction.UseGlobal);
         public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(o, 0f, d, max, mask, q);
         public static RaycastHit[] RaycastAll(Ray r, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(r.origin, r.direction, max, mask, q);
 
@@ -405,8 +344,6 @@ namespace UnityEngine
             hit = all.OrderBy(h => h.distance).FirstOrDefault();
             return all.Length > 0;
         }
-        public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float max, int mask) => SphereCast(o, radius, d, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray r, float radius, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(r.origin, radius, r.direction, out hit, max, mask, q);
         public static RaycastHit[] SphereCastAll(Vector3 o, float radius, Vector3 d, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             d = d.normalized;
@@ -432,8 +369,6 @@ namespace UnityEngine
         }
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask, QueryTriggerInteraction q) =>
             Colliders(mask, q).Where(c => (c.ClosestPoint(p) - p).magnitude <= r).ToArray();
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask) => OverlapSphere(p, r, mask, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapSphere(Vector3 p, float r) => OverlapSphere(p, r, AllLayers);
     }
 
     public class Camera : Behaviour
@@ -444,8 +379,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
+    public enum ShadowCastingMode { Off, On }
+    public enum ShaderPropertyType { Color, Float, Texture }
 }
 // Namespaces the plug-in imports but takes nothing from.
 namespace UnityEngine.Events { internal class Namespace { } }

@@ -40,16 +40,10 @@ namespace UnityEngine
             PlayerLoop.destroyQueue.Add((o, Time.time + t));
         }
         public static void DestroyImmediate(Object o) { if (o) o.DestroyNow(); }
-        public static void DestroyImmediate(Object o, bool allowAssets) => DestroyImmediate(o);
         public static void DontDestroyOnLoad(Object o) { var g = o as GameObject ?? (o as Component)?.gameObject; if (g) g.persistent = true; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldStays) where T : Object => (T)Clone(original, parent, null, null, false);
         public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object => (T)Clone(original, null, pos, rot, false);
-        public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot, Transform parent) where T : Object => (T)Clone(original, parent, pos, rot, false);
-        public static Object Instantiate(Object original) => Clone(original, null, null, null, false);
-        public static Object Instantiate(Object original, Vector3 pos, Quaternion rot) => Clone(original, null, pos, rot, false);
 
         /// Copies an object. A GameObject or Component copies its whole hierarchy; asPrefab keeps the copy
         /// out of the scene (no Awake, no loop), as a registered prefab is.
@@ -158,7 +152,6 @@ namespace UnityEngine
         static object CloneShallow(object v) => mwc.Invoke(v, null);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>();
         public static Object[] FindObjectsOfType(Type t)
         {
             var res = new List<Object>();
@@ -196,10 +189,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] types) : this(name, false) { foreach (var t in types) AddComponent(t); }
         internal GameObject(string name, bool prefab)
         {
             this.name = name;
@@ -251,7 +241,6 @@ namespace UnityEngine
         public Component GetComponent(Type t) => components.FirstOrDefault(c => c && t.IsInstanceOfType(c));
         public Component GetComponent(string typeName) => components.FirstOrDefault(c => c && c.GetType().Name == typeName);
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type t) => components.Where(c => c && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -267,8 +256,6 @@ namespace UnityEngine
             foreach (var c in g.components) if (c && c is T t) res.Add(t);
             foreach (var ch in g.transform.children) Collect(ch.gameObject, inactive, res);
         }
-        public T GetComponentInParent<T>() { for (var t = transform; t; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null && (!(c is Object o) || o)) return c; } return default; }
-        public bool CompareTag(string t) => tag == t;
         public static GameObject Find(string name) => sceneObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -295,14 +282,12 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type t) { m_Type0 = t; }
-        public RequireComponent(Type a, Type b) { m_Type0 = a; m_Type1 = b; }
         internal Type[] types => new[] { m_Type0, m_Type1, m_Type2 };
     }
     [AttributeUsage(AttributeTargets.Class)]
@@ -315,16 +300,12 @@ namespace UnityEngine
         internal bool awoken, started, enabledCalled;
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool inactive) => gameObject.GetComponentInChildren<T>(inactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool inactive) => gameObject.GetComponentsInChildren<T>(inactive);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         /// Awake (once) then OnEnable, when the component is live in the scene.
         internal virtual void Wake()
@@ -378,8 +359,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; routines.Remove(c); } }
-        public void StopCoroutine(IEnumerator e) { foreach (var c in routines.ToArray()) if (c.stack.Contains(e)) StopCoroutine(c); }
     }
 
     public class YieldInstruction { }
@@ -458,8 +437,6 @@ namespace UnityEngine
             foreach (var d in destroyQueue.ToArray())
                 if (d.at <= Time.time) { destroyQueue.Remove(d); if (d.o) d.o.DestroyNow(); }
         }
-        /// Steps the loop for the given seconds.
-        public static void Run(float seconds, float dt = 1f / 60f) { for (float t = 0; t < seconds - 1e-4f; t += dt) Step(dt); }
         /// Clears the scene: every scene object is destroyed and the clock restarts.
         public static void Reset()
         {
@@ -476,10 +453,8 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent ? _parent.root : this;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 wp = position, ws = lossyScale; Quaternion wr = rotation;
@@ -516,16 +491,6 @@ namespace UnityEngine
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public void Translate(Vector3 v) => position += TransformDirection(v);
-        public void Translate(Vector3 v, Space s) => position += s == Space.World ? v : TransformDirection(v);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(Vector3 euler, Space s) { if (s == Space.World) rotation = Quaternion.Euler(euler) * rotation; else Rotate(euler); }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Rotate(Vector3 axis, float angle, Space s) { if (s == Space.World) rotation = Quaternion.AngleAxis(angle, axis) * rotation; else Rotate(axis, angle); }
-        public void LookAt(Vector3 p) => LookAt(p, Vector3.up);
-        public void LookAt(Vector3 p, Vector3 up) { var d = p - position; if (d.sqrMagnitude > 1e-9f) rotation = Quaternion.LookRotation(d, up); }
-        public void LookAt(Transform t) => LookAt(t.position);
         public Transform Find(string path)
         {
             Transform cur = this;
@@ -536,8 +501,6 @@ namespace UnityEngine
             }
             return cur;
         }
-        public Transform FindChild(string n) => Find(n);
         internal override void DestroyNow() { if (gameObject && !gameObject.destroyed) gameObject.DestroyNow(); else base.DestroyNow(); }
     }
-    public enum Space { World, Self }
 }

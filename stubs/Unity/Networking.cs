@@ -10,21 +10,16 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active = true;
-        public static void Spawn(GameObject go) { }
-        public static void Destroy(GameObject go) => Object.Destroy(go);
     }
 
     public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
     {
         public uint Value;
         public NetworkInstanceId(uint v) { Value = v; }
-        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
         public bool IsEmpty() => Value == 0;
         public bool Equals(NetworkInstanceId o) => Value == o.Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && Equals(n);
         public override int GetHashCode() => (int)Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 
@@ -34,10 +29,6 @@ namespace UnityEngine.Networking
         internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         NetworkInstanceId id;
         public bool localPlayerAuthority { get; set; }
-        public bool hasAuthority => true;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => true;
-        public bool isLocalPlayer => localPlayerAuthority;
         public NetworkInstanceId netId { get { if (id.IsEmpty()) { id = new NetworkInstanceId(++next); spawned[id.Value] = this; } return id; } }
         void OnDestroy() { spawned.Remove(id.Value); }
         public static GameObject Find(NetworkInstanceId i) => spawned.TryGetValue(i.Value, out var ni) && ni ? ni.gameObject : null;
@@ -45,12 +36,6 @@ namespace UnityEngine.Networking
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public bool isServer => NetworkServer.active;
-        public bool isClient => true;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => true;
-        public NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
-        public NetworkInstanceId netId => networkIdentity ? networkIdentity.netId : default;
     }
 
     public class NetworkWriter
@@ -60,15 +45,10 @@ namespace UnityEngine.Networking
         public NetworkWriter() { w = new BinaryWriter(ms); }
         public byte[] ToArray() { w.Flush(); return ms.ToArray(); }
         public void Write(int v) => w.Write(v);
-        public void Write(uint v) => w.Write(v);
         public void Write(float v) => w.Write(v);
-        public void Write(bool v) => w.Write(v);
         public void Write(byte v) => w.Write(v);
-        public void Write(string v) => w.Write(v ?? "");
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        public void Write(Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         public void Write(NetworkInstanceId id) => w.Write(id.Value);
-        public void Write(GameObject go) => Write(go && go.GetComponent<NetworkIdentity>() ? go.GetComponent<NetworkIdentity>().netId : NetworkInstanceId.Invalid);
     }
     public class NetworkReader
     {
@@ -76,11 +56,8 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] data) { r = new BinaryReader(new MemoryStream(data)); }
         public NetworkReader(NetworkWriter w) : this(w.ToArray()) { }
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
-        public bool ReadBoolean() => r.ReadBoolean();
         public byte ReadByte() => r.ReadByte();
-        public string ReadString() => r.ReadString();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
     }
@@ -91,7 +68,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<T>
     {
         internal T result; internal Exception error;
-        public T Result => result;
         public T WaitForCompletion() { if (error != null) throw error; return result; }
     }
 }
@@ -134,7 +110,6 @@ namespace UnityEngine.AddressableAssets
     public class AssetReference
     {
         public string AssetGUID;
-        public AssetReference() { }
         public AssetReference(string guid) { AssetGUID = guid; }
         public object RuntimeKey => AssetGUID;
         public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
@@ -144,5 +119,4 @@ namespace UnityEngine.AddressableAssets
     {
         public AssetReferenceT(string guid) : base(guid) { }
     }
-    [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject(string g) : base(g) { } }
 }
