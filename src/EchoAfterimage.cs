@@ -51,7 +51,7 @@ public class EchoAfterimage : MonoBehaviour
             var mats = new Material[Mathf.Max(1, baked.subMeshCount)];
             for (int i = 0; i < mats.Length; i++)
             {
-                var m = Fx.ghostMat ? new Material(Fx.ghostMat) : new Material(smr.sharedMaterial);
+                var m = Fx.ghostMat ? new Material(Fx.ghostMat) : new Material(i < smr.sharedMaterials.Length ? smr.sharedMaterials[i] : smr.sharedMaterial);
                 // Raises _Boost to at least 1 and then multiplies it by 1.6: 0.5 becomes 1.6 and 2
                 // becomes 3.2.
                 if (m.HasProperty("_Boost")) m.SetFloat("_Boost", Mathf.Max(1f, m.GetFloat("_Boost")) * 1.6f);

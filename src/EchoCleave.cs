@@ -23,6 +23,7 @@ namespace EchoProvidencePlayable
         private uint loopSound;
         private int oldGoLayer;
         private bool layersChanged;
+        private bool loopPlayed;
 
         public override void OnEnter()
         {
@@ -170,8 +171,11 @@ namespace EchoProvidencePlayable
                     outer.SetNextStateToMain();
             }
 
-            if (fixedAge >= 0.08f)
+            if (fixedAge >= 0.08f && !loopPlayed)
+            {
+                loopPlayed = true;
                 PlayAnimation("FullBody, Override", "Dash Forward, Loop", "GhastlyPursuit.playbackRate", DashDuration, 0f);
+            }
         }
 
         public override void OnExit()

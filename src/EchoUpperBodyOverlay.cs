@@ -96,8 +96,8 @@ namespace EchoProvidencePlayable
         // begin the end blend from wherever the in-ramp has got to
         public void Stop()
         {
-            // Ignored when idle or when already stopping.
-            if (!active || stopAt >= 0f)
+            // Ignored when idle, when already stopping, or when an ended clip is already easing out.
+            if (!active || stopAt >= 0f || Time.time - start >= dur)
             {
                 return;
             }

@@ -191,6 +191,15 @@ public class UnlocksStoryTests
         Game.Press(echo, 0); Game.Tick(0.05f);
         Assert.True(Quaternion.Angle(was, right.rotation) > 10f);   // the soul swing tilts the arm about the shoulder
         Assert.Equal(0f, (right.position - at).magnitude, 3);
+
+        // Stop while an ended strike eases out keeps easing (the test poses the arm as the animator would).
+        var overlay = echo.modelLocator.modelTransform.GetComponent<EchoUpperBodyOverlay>();
+        Game.Tick(1f); var armPose = right.localRotation;
+        overlay.Play("dash_strike_right", 0.1f, 1f); Game.Tick(0.3f);
+        float Frame() { right.localRotation = armPose; Game.Tick(1f / 60f); return Quaternion.Angle(armPose, right.localRotation); }
+        float easing = Frame();
+        overlay.Stop();
+        Assert.InRange(Frame(), 0f, easing);
     }
 
     [Fact]
