@@ -49,9 +49,10 @@ public class EchoAfterimage : MonoBehaviour
             // One material per submesh, with at least one. Each is a fresh instance so alpha
             // changes never reach shared materials.
             var mats = new Material[Mathf.Max(1, baked.subMeshCount)];
+            var own = smr.sharedMaterials;
             for (int i = 0; i < mats.Length; i++)
             {
-                var m = Fx.ghostMat ? new Material(Fx.ghostMat) : new Material(i < smr.sharedMaterials.Length ? smr.sharedMaterials[i] : smr.sharedMaterial);
+                var m = Fx.ghostMat ? new Material(Fx.ghostMat) : new Material(i < own.Length ? own[i] : smr.sharedMaterial);
                 // Raises _Boost to at least 1 and then multiplies it by 1.6: 0.5 becomes 1.6 and 2
                 // becomes 3.2.
                 if (m.HasProperty("_Boost")) m.SetFloat("_Boost", Mathf.Max(1f, m.GetFloat("_Boost")) * 1.6f);
