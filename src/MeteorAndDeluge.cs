@@ -87,7 +87,7 @@ namespace EchoProvidencePlayable
             {
                 m.rock = Instantiate(Fx.pillar, m.from, Quaternion.identity);
                 m.rock.transform.localScale = Fx.pillar.transform.localScale * Mathf.Lerp(1.4f, 2.8f, charge);
-                if ((bool)Fx.trailMat)
+                if (Fx.trailMat)
                 {
                     var tr = m.rock.AddComponent<TrailRenderer>();
                     tr.material = Fx.trailMat;

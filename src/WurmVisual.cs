@@ -79,8 +79,8 @@ public class WurmVisual : MonoBehaviour {
             }
             // a copy of the model gets the apparition's mesh and material
             prefab = PrefabAPI.InstantiateClone(model.modelTransform.gameObject, "EchoGildedWurmVisual", false);
-            var skinMesh = (Mesh)null;
-            var skinMat = (Material)null;
+            Mesh skinMesh = null;
+            Material skinMat = null;
             var rendererMeshes = new Dictionary<string, Mesh>();
             var rendererMats = new Dictionary<string, Material>();
             var activations = new Dictionary<string, bool>();
@@ -117,8 +117,7 @@ public class WurmVisual : MonoBehaviour {
             }
             // the cloned prefab also carries non-renderer components from the original body
             Strip.Components(prefab, c => c is SkinnedMeshRenderer || c is MeshFilter || c is MeshRenderer);
-            var mat =
-                (Material)null;
+            Material mat = null;
             foreach (var path in new[] { "RoR2/Base/Titan/matTitanGold.mat", "RoR2/DLC4/matWorm1Body.mat" }) {
                 try { mat = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<Material>(path).WaitForCompletion(); } catch { }
                 if (mat) { EchoProvidencePlugin.Log.LogInfo("[wurm] material " + path); break; }
