@@ -660,12 +660,12 @@ namespace EchoProvidencePlayable
                 // EchoTrackerTint.
                 tracker.trackingPrefab = ind;
                 var blue = huntressTrackPrefab.InstantiateClone("EchoBlinkTrackingIndicatorBlue", false);
-                Recolor.MakeHue(blue, 0.52f);
+                Recolor.MakeHue(blue, Recolor.Cyan);
                 foreach (var b in blue.GetComponentsInChildren<SpriteRenderer>(true)) b.color = new Color(0.35f, 0.9f, 1f, b.color.a);
                 EchoTrackerTint.blueIndicator = blue;
                 // A lunar-tinted copy as well.
                 var lunar = huntressTrackPrefab.InstantiateClone("EchoBlinkTrackingIndicatorLunar", false);
-                Recolor.MakeHue(lunar, 0.63f);
+                Recolor.MakeHue(lunar, Recolor.Lunar);
                 foreach (var b in lunar.GetComponentsInChildren<SpriteRenderer>(true)) b.color = new Color(0.45f, 0.6f, 1f, b.color.a);
                 EchoTrackerTint.lunarIndicator = lunar;
                 // These two components are added only when the Huntress indicator loaded.
@@ -1088,10 +1088,10 @@ namespace EchoProvidencePlayable
             sl.passiveSkill.icon = Icons.Get("soulpassive");
             sl.passiveSkill.keywordToken = "";
             LanguageAPI.Add(TOK + "PASSIVE_NAME", "Soul Affinity");
-            // The soul count 5 is written into the text. The damage shown is SlashProjectileDamage
+            // The soul count Souls.Max (5) is written into the text. The damage shown is SlashProjectileDamage
             // times SoulCleaveMultiplier: 3.5 x 3 = 1050% with the defaults.
-            LanguageAPI.Add(TOK + "PASSIVE_DESC", "Every enemy you kill gathers a <style=cIsUtility>soul</style>, up to " + 5
-                + ". With " + 5 + " souls, your next <style=cIsDamage>Blade of the Bulwark</style> becomes a wide horizontal <style=cIsDamage>soul cleave</style> for <style=cIsDamage>"
+            LanguageAPI.Add(TOK + "PASSIVE_DESC", "Every enemy you kill gathers a <style=cIsUtility>soul</style>, up to " + Souls.Max
+                + ". With " + Souls.Max + " souls, your next <style=cIsDamage>Blade of the Bulwark</style> becomes a wide horizontal <style=cIsDamage>soul cleave</style> for <style=cIsDamage>"
                 + (cSlashDamage.Value * cSoulMult.Value * 100f).ToString("0") + "% damage</style>, spending them.");
         }
 

@@ -56,13 +56,12 @@ namespace EchoProvidencePlayable
 
         internal static void Init()
         {
-            const string n = "DRAVARA_ECHOPROV_";
-            Character = Make("Characters.DravaraEchoProvidence", n + "NAME");
-            Mastery = Make("Skins.DravaraEchoProvidence.Bulwark", n + "SKIN_MASTERY");
-            Memento = Make("Skins.DravaraEchoProvidence.Brother", n + "SKIN_BROTHER");
-            Glaive = Make("Skills.DravaraEchoProvidence.WurmGlaive", n + "SECONDARY_GLAIVE_NAME");
-            Deluge = Make("Skills.DravaraEchoProvidence.Deluge", n + "SPECIAL_DELUGE_NAME");
-            Meteor = Make("Skills.DravaraEchoProvidence.Meteor", n + "SPECIAL_METEOR_NAME");
+            Character = Make("Characters.DravaraEchoProvidence", EchoProvidencePlugin.TOK + "NAME");
+            Mastery = Make("Skins.DravaraEchoProvidence.Bulwark", EchoProvidencePlugin.TOK + "SKIN_MASTERY");
+            Memento = Make("Skins.DravaraEchoProvidence.Brother", EchoProvidencePlugin.TOK + "SKIN_BROTHER");
+            Glaive = Make("Skills.DravaraEchoProvidence.WurmGlaive", EchoProvidencePlugin.TOK + "SECONDARY_GLAIVE_NAME");
+            Deluge = Make("Skills.DravaraEchoProvidence.Deluge", EchoProvidencePlugin.TOK + "SPECIAL_DELUGE_NAME");
+            Meteor = Make("Skills.DravaraEchoProvidence.Meteor", EchoProvidencePlugin.TOK + "SPECIAL_METEOR_NAME");
 
             Ach(AchCharacter, "Together at Last", "Defeat Providence and Mithrix in the same run.");
             Ach(AchMastery, "Echo of Providence: Mastery", "As the Echo of Providence, beat the game or obliterate on Monsoon.");

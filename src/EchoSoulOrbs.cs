@@ -93,8 +93,8 @@ namespace EchoProvidencePlayable
             EchoProvidencePlugin.Log.LogInfo($"[souls] orb measured {meas:0.###}, scaled to {green.transform.localScale}");
             Recolor.MakeGreen(green);
             // The twins are made from green after scaling and recoloring, so they share its size.
-            blue = Fx.Twin(green, "EchoSoulOrbBlue", 0.52f, false);
-            lunar = Fx.Twin(green, "EchoSoulOrbLunar", 0.63f, false);
+            blue = Fx.Twin(green, "EchoSoulOrbBlue", Recolor.Cyan, false);
+            lunar = Fx.Twin(green, "EchoSoulOrbLunar", Recolor.Lunar, false);
 
             /// new orbs fly in from the monster that just died
             GlobalEventManager.onCharacterDeathGlobal += report =>

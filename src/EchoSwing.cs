@@ -126,7 +126,7 @@ namespace EchoProvidencePlayable
                         if (ps)
                         {
                             var m = ps.main;
-                            sb.Append($" sim {m.simulationSpace} scaleMode {m.scalingMode} rot3D {m.startRotation3D} rotZ {m.startRotationZ.constant*57.29578f:F0}/{m.startRotationZ.constantMin*57.29578f:F0}..{m.startRotationZ.constantMax*57.29578f:F0} rot {m.startRotation.constant*57.29578f:F0}");
+                            sb.Append($" sim {m.simulationSpace} scaleMode {m.scalingMode} rot3D {m.startRotation3D} rotZ {m.startRotationZ.constant*Mathf.Rad2Deg:F0}/{m.startRotationZ.constantMin*Mathf.Rad2Deg:F0}..{m.startRotationZ.constantMax*Mathf.Rad2Deg:F0} rot {m.startRotation.constant*Mathf.Rad2Deg:F0}");
                         }
                     }
                     if (r is MeshRenderer)

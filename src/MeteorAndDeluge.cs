@@ -459,7 +459,7 @@ namespace EchoProvidencePlayable
         public override InterruptPriority GetMinimumInterruptPriority()
         {
             // The state can be interrupted by anything after 0.225 s.
-            return base.fixedAge > 0.45f * 0.5f ? InterruptPriority.Any : InterruptPriority.Death; // after first half: cancellable
+            return base.fixedAge > Dur * 0.5f ? InterruptPriority.Any : InterruptPriority.Death; // after first half: cancellable
         }
     }
 
