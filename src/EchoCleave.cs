@@ -129,7 +129,7 @@ namespace EchoProvidencePlayable
             trail = trailHolder.AddComponent<TrailRenderer>();
             trail.material = Fx.trailMat;
             trail.time = 0.3f;
-            trail.minVertexDistance = DashDuration;
+            trail.minVertexDistance = 0.2f;
             trail.widthCurve = AnimationCurve.EaseInOut(0f, 2.2f, 1f, 0f);
             Gradient grad = new Gradient();
             grad.SetKeys(
@@ -189,7 +189,7 @@ namespace EchoProvidencePlayable
             Util.PlaySound("Play_Boss_Providence_Utility_GhastlyPursuit_Dash_End", gameObject);
 
             if (isAuthority && characterMotor)
-                characterMotor.velocity = dir * 9f + (dir.y > DashDuration ? Vector3.up * 4f : Vector3.zero);  // small exit hop when dashing upward
+                characterMotor.velocity = dir * 9f + (dir.y > 0.2f ? Vector3.up * 4f : Vector3.zero);  // small exit hop when dashing upward
 
             if (characterBody)
                 Fx.Spawn(Fx.endSplit, characterBody.corePosition, Util.QuaternionSafeLookRotation(dir));
