@@ -8,14 +8,14 @@ namespace EchoProvidencePlayable
     // linger-and-shrink). Self-cleaning; freestanding so it survives the ball going away.
     public class DeathShards : MonoBehaviour
     {
-        private class S { public Transform t; public Vector3 v; public Vector3 spin; public float life; public float scale; public bool bounced; }
+        private class Shard { public Transform t; public Vector3 v; public Vector3 spin; public float life; public float scale; public bool bounced; }
         private float age;
         /// <summary>
         /// The palette is captured when the burst is created, and every Update runs under it, so
         /// shards keep their look even if Fx.Cur changes while they are still alive.
         /// </summary>
         private readonly Fx.Palette pal = Fx.Cur;
-        private readonly List<S> shards = new List<S>();
+        private readonly List<Shard> shards = new List<Shard>();
         internal static void Burst(Bounds b, int count)
         {
             var go = new GameObject("EchoDeathShards"); var me = go.AddComponent<DeathShards>();
@@ -34,7 +34,7 @@ namespace EchoProvidencePlayable
                 // A spawn almost at the centre would normalise to a zero vector. A random
                 // direction is used instead, and it may point downward.
                 if (d.sqrMagnitude < 0.01f) d = Random.onUnitSphere;
-                me.shards.Add(new S { t = sh.transform, scale = sc,
+                me.shards.Add(new Shard { t = sh.transform, scale = sc,
                     v = d.normalized * Random.Range(4f, 11f) + Vector3.up * Random.Range(3f, 8f),
                     spin = Random.insideUnitSphere * 720f, life = Random.Range(1.2f, 2f) });
             }

@@ -187,20 +187,20 @@ namespace EchoProvidencePlayable
                 float a = k * Mathf.PI / 3f;
                 verts.Add(new Vector3(Mathf.Cos(a) * 0.22f, 0f, Mathf.Sin(a) * 0.22f));
             }
-            var dir = new List<int>();
+            var corners = new List<int>();
             for (int k = 0; k < 6; k++)
             {
                 // The `% 6` wraps the last edge from vertex 7 back to 2, closing the ring.
                 int a = 2 + k, b = 2 + (k + 1) % 6;
-                dir.AddRange(new[] { 0, a, b });
+                corners.AddRange(new[] { 0, a, b });
                 // The winding is reversed from the lower cone so both halves face outward.
-                dir.AddRange(new[] { 1, b, a });
+                corners.AddRange(new[] { 1, b, a });
             }
             var nv = new List<Vector3>();   // expanded per triangle: shared vertices would smooth the body
             var tris = new List<int>();
             // 12 triangles give 36 vertices with none shared, so RecalculateNormals produces one
             // normal per face.
-            foreach (var i in dir) { tris.Add(nv.Count); nv.Add(verts[i]); }
+            foreach (var i in corners) { tris.Add(nv.Count); nv.Add(verts[i]); }
             var mesh = new Mesh { name = "EchoShardMesh" };
             mesh.SetVertices(nv);
             mesh.SetTriangles(tris, 0);

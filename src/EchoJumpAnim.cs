@@ -184,10 +184,10 @@ namespace EchoProvidencePlayable
             weight = Mathf.MoveTowards(weight, target, dt / (skill ? 0.05f : target > weight ? FadeIn : FadeOut));
 
             // the landing crouch: a half-sine over LandDur after a real drop
-            float chase = landT < LandDur && !airborne && !skill
+            float crouch = landT < LandDur && !airborne && !skill
                 ? Mathf.Sin(Mathf.Clamp01(landT / LandDur) * Mathf.PI) : 0f;
             // With nothing to show, the Animator's pose is left untouched.
-            if (weight <= 0.001f && chase <= 0.001f) return;
+            if (weight <= 0.001f && crouch <= 0.001f) return;
 
             if (weight > 0.001f)
             {
@@ -216,10 +216,10 @@ namespace EchoProvidencePlayable
                         bones[i].localRotation = Quaternion.Slerp(bones[i].localRotation, pose[i], weight);
             }
 
-            if (chase > 0.001f)
+            if (crouch > 0.001f)
             {
                 // The crouch never goes past 90%; at its 0.15 s peak cw is 0.9.
-                float cw = skill ? 0 : chase * 0.9f;
+                float cw = skill ? 0 : crouch * 0.9f;
                 // Only the first CoreCount bones take the crouch, which is all 24.
                 for (int i = 0; i < JumpPoses.CoreCount; i++)
                     if (bones[i]) bones[i].localRotation = Quaternion.Slerp(bones[i].localRotation, JumpPoses.Land[i], cw);

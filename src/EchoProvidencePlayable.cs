@@ -100,7 +100,7 @@ namespace EchoProvidencePlayable
         internal static ConfigEntry<float> cGlaiveDamage, cGlaiveRange, cGlaiveSpeed, cdGlaive;
         internal static ConfigEntry<int> cGlaiveTargets;
         internal static ConfigEntry<float> cMeteorMinDamage, cMeteorMaxDamage, cMeteorMinRadius, cMeteorMaxRadius, cMeteorMaxCharge, cMeteorFallTime, cMeteorRange, cdMeteor;
-        internal static ConfigEntry<float> cGlaivePassDamage, cGlavePassRadius;
+        internal static ConfigEntry<float> cGlaivePassDamage, cGlaivePassRadius;
         internal static ConfigEntry<float> cBurrowDuration, cBurrowSpeed, cBurrowEntryDamage, cBurrowExitDamage, cBurrowExitRadius, cdBurrow;
         internal static ConfigEntry<float> cSoulMult, cSoulWidth, cSoulArmTilt, cSoulOrbSize;
         internal static ConfigEntry<bool> cSoulInfinite;
@@ -201,7 +201,7 @@ namespace EchoProvidencePlayable
             cGlaiveRange = Config.Bind("Wurm", "WurmGlaiveBounceRange", 50f, "How far it looks for the next (furthest) target (m).");
             cGlaiveSpeed = Config.Bind("Wurm", "WurmGlaiveSpeed", 34f, "Wurm speed (m/s).");
             cGlaivePassDamage = Config.Bind("Wurm", "WurmGlaivePassDamage", 2.5f, "Damage to enemies the wurm swims through on its way (once each per cast).");
-            cGlavePassRadius = Config.Bind("Wurm", "WurmGlavePassRadius", 2.5f, "How close to the wurm's head counts as swimming through (m).");
+            cGlaivePassRadius = Config.Bind("Wurm", "WurmGlavePassRadius", 2.5f, "How close to the wurm's head counts as swimming through (m).");
             cdBurrow = Config.Bind("Wurm", "BurrowCooldown", 7f, "Burrowing Wurm (utility) cooldown.");
             cBurrowDuration = Config.Bind("Wurm", "BurrowDuration", 0.55f, "Seconds underground.");
             cBurrowSpeed = Config.Bind("Wurm", "BurrowSpeed", 34f, "Travel speed underground (m/s).");
@@ -762,22 +762,22 @@ namespace EchoProvidencePlayable
                 // from dividing by zero or giving a negative lifetime.
                 ps.lifetime = cSlashRange.Value / Mathf.Max(1f, cSlashSpeed.Value);
             }
-            var proj_overlap = proj.GetComponent<ProjectileOverlapAttack>();
-            if (proj_overlap)
+            var overlap = proj.GetComponent<ProjectileOverlapAttack>();
+            if (overlap)
             {
-                proj_overlap.damageCoefficient = 1f;
-                proj_overlap.overlapProcCoefficient = 0.8f;
+                overlap.damageCoefficient = 1f;
+                overlap.overlapProcCoefficient = 0.8f;
                 // A negative reset interval means the overlap's hit list is never cleared. Each
                 // target is hit at most once per slash, even though the slash pierces.
-                proj_overlap.resetInterval = -1f;
+                overlap.resetInterval = -1f;
             }
-            if (proj_overlap && proj_overlap.impactEffect)
+            if (overlap && overlap.impactEffect)
             {
                 // A green copy of the impact effect, used where a slash hits something.
-                var sthit = proj_overlap.impactEffect.InstantiateClone("EchoMalachiteSlashHit", false);
+                var sthit = overlap.impactEffect.InstantiateClone("EchoMalachiteSlashHit", false);
                 Recolor.MakeGreen(sthit);
                 ContentAddition.AddEffect(sthit);
-                proj_overlap.impactEffect = sthit;
+                overlap.impactEffect = sthit;
                 Fx.Green.slashHitEffect = sthit;
                 // Blue & Lunar copies are created in the Tinted loop below.
             }

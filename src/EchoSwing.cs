@@ -78,11 +78,11 @@ namespace EchoProvidencePlayable
         {
             if (soul)
             {
-                var _m = GetModelTransform();
-                var _p = _m ? _m.GetComponent<EchoSwingPlane>() ?? _m.gameObject.AddComponent<EchoSwingPlane>() : null;
-                if (_p) _p.Play(duration * 0.75f, EchoProvidencePlugin.cSoulArmTilt.Value, 0f);
+                var mdl = GetModelTransform();
+                var plane = mdl ? mdl.GetComponent<EchoSwingPlane>() ?? mdl.gameObject.AddComponent<EchoSwingPlane>() : null;
+                if (plane) plane.Play(duration * 0.75f, EchoProvidencePlugin.cSoulArmTilt.Value, 0f);
                 /// while moving the upper body plays the strike over the run
-                var b = moving && _m ? _m.GetComponent<EchoUpperBodyOverlay>() : null;
+                var b = moving && mdl ? mdl.GetComponent<EchoUpperBodyOverlay>() : null;
                 if (b) { b.Play("dash_strike_right", duration * 1.3f, 1f); }
                 else PlayCrossfade("FullBody, Override", "PrimaryStrikeRight", "SwordSwipe.playbackRate", duration * 1.6f, 0.05f);
                 return;

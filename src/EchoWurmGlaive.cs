@@ -95,7 +95,7 @@ namespace EchoProvidencePlayable
             g.w = WurmVisual.Create(new List<Vector3> { g.pos + Vector3.down * 2f, g.pos }, 2f);
             if (!authority) return;
             // The glaive's own object is the hit box around the head.
-            g.transform.localScale = Vector3.one * (2f * EchoProvidencePlugin.cGlavePassRadius.Value);
+            g.transform.localScale = Vector3.one * (2f * EchoProvidencePlugin.cGlaivePassRadius.Value);
             var hg = g.gameObject.AddComponent<HitBoxGroup>();
             hg.groupName = "EchoWurmGlaive";
             hg.hitBoxes = new[] { g.gameObject.AddComponent<HitBox>() };

@@ -37,9 +37,9 @@ namespace EchoProvidencePlayable
                 var raw = new List<Vector3>();
                 var tris = new List<int>();
                 var inv = CultureInfo.InvariantCulture;
-                foreach (var raw2 in new StreamReader(stream).ReadToEnd().Split('\n'))
+                foreach (var line in new StreamReader(stream).ReadToEnd().Split('\n'))
                 {
-                    var tok = raw2.Trim().Split(' ');
+                    var tok = line.Trim().Split(' ');
                     // Only "v" and "f" lines are read. Faces must be triangles written as plain
                     // integers, and any extra indices are ignored.
                     if (tok.Length < 4) continue;

@@ -21,7 +21,7 @@ using EntityStates.Engi;
 using Path = System.IO.Path;
 using UnityEngine.Events;
 using EntityStates.Captain.Weapon;
-using To = System.Reflection.BindingFlags;
+using BindingFlags = System.Reflection.BindingFlags;
 using RoR2.Networking;
 using UnityEngine.Networking;
 using UnityEngine.Playables;

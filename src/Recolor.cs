@@ -134,7 +134,7 @@ namespace EchoProvidencePlayable
             {
                 var cm = new Material(m) { name = m.name + "_All" + hue };
                 var sh = cm.shader;
-                var log2 = new List<string>();
+                var changes = new List<string>();
                 // This walks every shader property, not only the ones the plain-material list
                 // names.
                 for (int i = 0; i < sh.GetPropertyCount(); i++)
@@ -146,7 +146,7 @@ namespace EchoProvidencePlayable
                         var before = cm.GetColor(pn);
                         var after = Shift(before);
                         cm.SetColor(pn, after);
-                        if (log) log2.Add($"{pn}={before}->{after}");
+                        if (log) changes.Add($"{pn}={before}->{after}");
                     }
                     else if (ptype == UnityEngine.Rendering.ShaderPropertyType.Texture
                           && pn.IndexOf("Ramp", System.StringComparison.OrdinalIgnoreCase) >= 0
@@ -155,11 +155,11 @@ namespace EchoProvidencePlayable
                         // colour-ramp textures carry their own gradient; a hue-shifted copy replaces them
                         var nt = ShiftTexture(cm.GetTexture(pn), hue);
                         if (nt) cm.SetTexture(pn, nt);
-                        if (log) log2.Add(pn + "=" + (nt ? "shifted" : "kept"));
+                        if (log) changes.Add(pn + "=" + (nt ? "shifted" : "kept"));
                     }
                 }
                 if (log)
-                    EchoProvidencePlugin.Log.LogInfo("[wurm] recolour " + m.name + " (" + sh.name + "): " + string.Join(" ", log2));
+                    EchoProvidencePlugin.Log.LogInfo("[wurm] recolour " + m.name + " (" + sh.name + "): " + string.Join(" ", changes));
                 return cm;
             }
             finally { Hue = Green; }

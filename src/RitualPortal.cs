@@ -114,9 +114,9 @@ namespace EchoProvidencePlayable
                     Vector3 local = b.center + Vector3.Scale(b.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     Vector3 world = mf.transform.TransformPoint(local);
-                    Vector3 local_ = rootT.InverseTransformPoint(world);
-                    if (!any) { all = new Bounds(local_, Vector3.zero); any = true; }
-                    else all.Encapsulate(local_);
+                    Vector3 inRoot = rootT.InverseTransformPoint(world);
+                    if (!any) { all = new Bounds(inRoot, Vector3.zero); any = true; }
+                    else all.Encapsulate(inRoot);
                 }
                 EchoProvidencePlugin.Log.LogInfo(string.Format("[portal] mesh {0}: local={1} lossy={2} rot={3}",
                     mf.name, b.size, mf.transform.lossyScale, mf.transform.rotation.eulerAngles));

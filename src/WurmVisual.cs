@@ -233,16 +233,16 @@ public class WurmVisual : MonoBehaviour {
         // when named bones are missing, follow the deepest child chain from the head
         if (System.Array.Exists(bones, b => !b)) {
             var set = new HashSet<Transform>(tr);
-            // pf counts the longest chain of child transforms within the set, including t itself.
-            int pf(Transform t) { int m = 0; foreach (Transform c in t) if (set.Contains(c)) m = System.Math.Max(m, pf(c)); return m + 1; }
-            Transform head = tr.FirstOrDefault(t => t.name == "Head") ?? tr.OrderByDescending(pf).FirstOrDefault();
+            // ChainLength counts the longest chain of child transforms within the set, including t itself.
+            int ChainLength(Transform t) { int m = 0; foreach (Transform c in t) if (set.Contains(c)) m = System.Math.Max(m, ChainLength(c)); return m + 1; }
+            Transform head = tr.FirstOrDefault(t => t.name == "Head") ?? tr.OrderByDescending(ChainLength).FirstOrDefault();
             var chain = new List<Transform>();
             for (Transform walk = head; walk; ) {
                 chain.Add(walk);
                 Transform next = null;
                 int best = 0;
                 // The strict > keeps the first child on a tie.
-                foreach (Transform c in walk) if (set.Contains(c) && pf(c) > best) { best = pf(c); next = c; }
+                foreach (Transform c in walk) if (set.Contains(c) && ChainLength(c) > best) { best = ChainLength(c); next = c; }
                 walk = next;
             }
             EchoProvidencePlugin.Log.LogInfo("[wurm] spine chain: " + string.Join(",", chain.Select(t => t.name)));
