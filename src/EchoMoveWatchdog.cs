@@ -65,7 +65,7 @@ namespace EchoProvidencePlayable {
             var model = body.modelLocator ? body.modelLocator.modelTransform : null;
             var cm = model ? model.GetComponent<CharacterModel>() : null;
             var hcg = model ? model.GetComponent<HurtBoxGroup>() : null;
-            if (Time.time - lastLog > 10f) {
+            if (logIt) {
                 EchoProvidencePlugin.Log.LogWarning(
                     "[watchdog] stuck while moving: kcc.enabled=" + (kcc ? kcc.enabled.ToString() : "-") +
                     " layers=" + (kcc ? kcc.CollidableLayers.value.ToString() : "-") + "/" + defaultLayers.value + " " +

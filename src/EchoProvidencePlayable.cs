@@ -1058,19 +1058,18 @@ namespace EchoProvidencePlayable
             // Special, alternate: Malachite Meteor, charged.
             ContentAddition.AddEntityState<EchoMeteorCharge>(out _);
             ContentAddition.AddEntityState<EchoMeteorRelease>(out _);
-            var meteorDef2 = MakeSkill("SPECIAL_METEOR", typeof(EchoMeteorCharge), "Skills/Ult/Ult.asset", cdMeteor.Value,
+            meteorDef = MakeSkill("SPECIAL_METEOR", typeof(EchoMeteorCharge), "Skills/Ult/Ult.asset", cdMeteor.Value,
                 "Malachite Meteor", "<style=cIsUtility>Charge.</style> Hold to mark a growing area where you aim. Release to drop a <style=cIsDamage>malachite meteor</style> on it for <style=cIsDamage>" + (cMeteorMinDamage.Value * 100f).ToString("0") + "%-" + (cMeteorMaxDamage.Value * 100f).ToString("0") + "% damage</style>, bigger and stronger the longer you charge.",
                 InterruptPriority.PrioritySkill, keywords: new[] { TOK + "KEYWORD_CHARGE" });
-            meteorDef2.icon = Icons.Get("meteor");
-            meteorDef = meteorDef2;
+            meteorDef.icon = Icons.Get("meteor");
             // Locks and icons are set before the slots are built, because AddSlot takes each
             // variant's unlockable from Unlocks.For.
             Unlocks.Lock(glaiveDef, Unlocks.Glaive);
             Unlocks.Lock(delugeDef, Unlocks.Deluge);
-            Unlocks.Lock(meteorDef2, Unlocks.Meteor);
+            Unlocks.Lock(meteorDef, Unlocks.Meteor);
             Unlocks.SetIcon(Unlocks.Glaive, glaiveDef.icon);
             Unlocks.SetIcon(Unlocks.Deluge, delugeDef.icon);
-            Unlocks.SetIcon(Unlocks.Meteor, meteorDef2.icon);
+            Unlocks.SetIcon(Unlocks.Meteor, meteorDef.icon);
             primary.icon = Icons.Get("primary");
             secondary.icon = Icons.Get("secondary");
             utility.icon = Icons.Get("utility");
@@ -1081,7 +1080,7 @@ namespace EchoProvidencePlayable
             sl.secondary = AddSlot("Secondary", secondary, glaiveDef);
             sl.utility = AddSlot("Utility", utility);
             // Collapse is the default special; Deluge and Meteor are the alternates.
-            sl.special = AddSlot("Special", special, delugeDef, meteorDef2);
+            sl.special = AddSlot("Special", special, delugeDef, meteorDef);
             sl.passiveSkill.enabled = true;
             sl.passiveSkill.skillNameToken = TOK + "PASSIVE_NAME";
             sl.passiveSkill.skillDescriptionToken = TOK + "PASSIVE_DESC";
